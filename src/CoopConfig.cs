@@ -9,7 +9,6 @@
  */
 using System;
 using System.IO;
-using BepInEx.Configuration;
 using UnityEngine;
 
 namespace CloverPitCoop

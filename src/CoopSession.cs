@@ -11,7 +11,7 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.IO;
-using System.Numerics;
+using BigInteger = System.Numerics.BigInteger;
 using CloverPitCoop.Net;
 using UnityEngine;
 

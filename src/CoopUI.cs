@@ -14,8 +14,6 @@ using System.Runtime.InteropServices;
 using BepInEx.Logging;
 using TMPro;
 using UnityEngine;
-using UnityEngine.EventSystems;
-using UnityEngine.Events;
 using UnityEngine.UI;
 
 namespace CloverPitCoop

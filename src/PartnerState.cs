@@ -2,8 +2,6 @@
  * Holds the partner's last reported status in plain fields. LastStatusTime starts at -999, so a
  * partner that has never reported looks long overdue to any timeout check.
  */
-using Facepunch.Steamworks;
-using BepInEx.Configuration;
 using UnityEngine;
 using TMPro;
 using BepInEx;

@@ -889,7 +889,7 @@ namespace CloverPitCoop
             w2.Write(rt.name);
             w2.Write(jpg.Length);
             w2.Write(jpg);
-            S.Send(ms, reliable: true);
+            S.Send(ms, bulk: true);
         }
 
         private readonly HashSet<string> _loggedSend = new HashSet<string>(), _loggedRecv = new HashSet<string>();
@@ -1068,7 +1068,7 @@ namespace CloverPitCoop
                 }
             }
             // Sent unreliably; a lost message is covered by the periodic resend.
-            S.Send(ms, reliable: false);
+            S.Send(ms, bulk: false);
         }
 
         /// <summary>
@@ -1399,7 +1399,7 @@ namespace CloverPitCoop
             var (ms, w) = Msg.Begin(MsgType.Card);
             w.Write(id);
             w.Write(foil);
-            S.Send(ms, reliable: false);
+            S.Send(ms, bulk: false);
         }
 
         /// <summary>

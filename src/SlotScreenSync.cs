@@ -174,7 +174,7 @@ namespace CloverPitCoop
                 // machine; an empty string tells the receiver to leave the clone's material alone.
                 w.Write(r != null && r.sharedMaterial != null ? r.sharedMaterial.name : "");
             }
-            S.Send(ms, reliable: true);
+            S.Send(ms, bulk: true);
         }
         /// <summary>
         /// Quantizes to 1/200 of a unit, so y = 0.123 becomes round(24.6) = 25 and jitter smaller
@@ -541,7 +541,7 @@ namespace CloverPitCoop
             var (ms, w) = Msg.Begin(MsgType.ScreenEffect);
             w.Write(name);
             Msg.Write(w, local);
-            S.Send(ms, reliable: true);
+            S.Send(ms, bulk: true);
         }
 
         public void ReceiveEffect(BinaryReader r)
