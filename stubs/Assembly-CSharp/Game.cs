@@ -393,6 +393,7 @@ namespace Panik
             if (string.IsNullOrEmpty(name)) return null;
             if (!_prefabs.TryGetValue(name, out var go) || go == null)
             {
+                if (name.StartsWith("Symbol ")) return _prefabs[name] = StandInGame.SymbolPrefab(name);
                 go = new GameObject(name);
                 go.SetActive(false);
                 var fx = new GameObject("Particles");

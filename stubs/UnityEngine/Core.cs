@@ -155,10 +155,29 @@ namespace UnityEngine
         public Component AddComponent(Type type)
         {
             if (type == typeof(RectTransform) || type == typeof(Transform)) return transform;
+            foreach (RequireComponent r in type.GetCustomAttributes(typeof(RequireComponent), true))
+                if (r.m_Type0 == typeof(RectTransform) && !(transform is RectTransform)) UseRectTransform();
             var c = (Component)Activator.CreateInstance(type, true);
             Attach(c);
             if (c is MonoBehaviour mb && activeInHierarchy) mb.Activated();
             return c;
+        }
+
+        /// <summary>Swaps the Transform for a RectTransform in place, keeping pose, parent and children.</summary>
+        void UseRectTransform()
+        {
+            var old = transform;
+            var rt = new RectTransform();
+            rt._gameObject = this;
+            _components[0] = rt;
+            var parent = old.parent;
+            int index = old.GetSiblingIndex();
+            rt.localPosition = old.localPosition; rt.localRotation = old.localRotation; rt.localScale = old.localScale;
+            foreach (var child in old.Children.ToArray()) child.SetParent(rt, false);
+            old.SetParent(null, false);
+            rt.SetParent(parent, false);
+            rt.SetSiblingIndex(index);
+            old._destroyed = true;
         }
 
         internal void RemoveComponent(Component c)
@@ -441,6 +460,13 @@ namespace UnityEngine
             foreach (var c in Children.ToArray())
                 if (includeInactive || c.gameObject.activeSelf) c.Walk(act, includeInactive);
         }
+    }
+
+    [AttributeUsage(AttributeTargets.Class, AllowMultiple = true, Inherited = true)]
+    public sealed class RequireComponent : Attribute
+    {
+        public Type m_Type0;
+        public RequireComponent(Type requiredComponent) { m_Type0 = requiredComponent; }
     }
 
     public class Behaviour : Component

@@ -43,6 +43,7 @@ namespace UnityEngine
             rect != null && rect.gameObject.activeInHierarchy && rect.ScreenRect().Contains(screenPoint);
     }
 
+    [RequireComponent(typeof(RectTransform))]
     public class Canvas : Behaviour
     {
         public RenderMode renderMode { get; set; }
@@ -53,6 +54,7 @@ namespace UnityEngine
 
 namespace UnityEngine.UI
 {
+    [RequireComponent(typeof(RectTransform))]
     public class Graphic : Behaviour
     {
         public virtual Color color { get; set; } = Color.white;

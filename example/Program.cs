@@ -1,0 +1,58 @@
+// The start: does the host program's part for one player. It plays BepInEx (the config folder,
+// the plug-in on a GameObject) and the game (loads the stand-in room, starts a run), then runs
+// frames until told to quit. Each line typed is input for the next frame: a key name (F6,
+// DownArrow, Return, Escape, F7, F8, ...) is pressed, other text is typed; "show" prints the
+// visible UI texts, "quit" ends. Two of these, with two config folders, are two players.
+using System;
+using System.Collections.Concurrent;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Text.RegularExpressions;
+using System.Threading;
+using UnityEngine;
+
+string configDir = Path.GetFullPath(args.Length > 0 ? args[0] : "player1");
+Directory.CreateDirectory(configDir);
+BepInEx.Paths.ConfigPath = configDir;
+
+new GameObject("BepInEx_Manager").AddComponent<CloverPitCoop.Plugin>();
+StandInGame.LoadRoom();
+StandInGame.StartRun();
+
+var lines = new ConcurrentQueue<string>();
+new Thread(() => { string l; while ((l = Console.ReadLine()) != null) lines.Enqueue(l); lines.Enqueue("quit"); }) { IsBackground = true }.Start();
+Console.WriteLine($"Player with settings in {configDir}. Type a key name (F6, DownArrow, Return, Escape, F7, F8...), text to type, 'show' or 'quit'.");
+
+var clock = Stopwatch.StartNew();
+double last = 0;
+while (true)
+{
+    // One line a frame, so each line is the input of its own frame.
+    if (Time.frameCount > 2 && lines.TryDequeue(out var line))
+    {
+        string cmd = line.Trim();
+        if (cmd == "quit") return;
+        if (cmd == "show") Show();
+        else if (Enum.TryParse(cmd, true, out KeyCode key) && !int.TryParse(cmd, out _))
+        {
+            Input.Press(key);
+            if (key == KeyCode.Backspace) Input.Type("\b");
+        }
+        else Input.Type(line);
+    }
+    Steamworks.SteamClient.RunCallbacks();
+    double now = clock.Elapsed.TotalSeconds;
+    EngineLoop.RunFrame((float)(now - last));
+    last = now;
+    Thread.Sleep(30);
+}
+
+static void Show()
+{
+    var ui = GameObject.Find("CloverPitCoop.UI");
+    if (ui == null) { Console.WriteLine("(no co-op UI yet)"); return; }
+    foreach (var t in ui.GetComponentsInChildren<TMPro.TMP_Text>())
+        if (t.enabled && t.text.Length > 0)
+            Console.WriteLine($"[{t.name}] " + Regex.Replace(t.text, "<[^>]*>", "").Replace("\n", "\n         "));
+}
