@@ -13,7 +13,7 @@ public class PluginTests
     {
         Game.Start();
         string file = Path.Combine(Game.ConfigDir, "CloverPitCoop.json");
-        Assert.Contains("\"directPort\": 27777", File.ReadAllText(file));
+        Assert.Contains("\"menuKey\": \"F6\"", File.ReadAllText(file));
         var start = AccessTools.Method(typeof(GameplayMaster), "Start");
         Assert.Contains(Plugin.Guid, Harmony.GetPatchInfo(start).Owners);
         Assert.NotNull(Game.Session);
