@@ -141,7 +141,7 @@ namespace Steamworks
         internal static readonly Dictionary<int, ConcurrentQueue<P2Packet>> Queues = new Dictionary<int, ConcurrentQueue<P2Packet>>();
         internal static SteamId Me;
         internal static string MyName;
-        static bool? _started;
+        static volatile bool _started;
         static TcpListener _listener;
         static int _lobbyCounter;
 
@@ -152,15 +152,16 @@ namespace Steamworks
             lock (Lock) { if (!Queues.TryGetValue(channel, out var q)) Queues[channel] = q = new ConcurrentQueue<P2Packet>(); return q; }
         }
 
+        /// <summary>Starts this user once the setting names one; until then Steam is not running.</summary>
         internal static bool Start()
         {
-            if (_started.HasValue) return _started.Value;
+            if (_started) return true;
             lock (Lock)
             {
-                if (_started.HasValue) return _started.Value;
+                if (_started) return true;
                 string setting = Environment.GetEnvironmentVariable("STEAMWORKS_STANDIN_USER");
                 int colon = setting?.IndexOf(':') ?? -1;
-                if (colon <= 0 || !ulong.TryParse(setting.Substring(0, colon), out var id) || id == 0) { _started = false; return false; }
+                if (colon <= 0 || !ulong.TryParse(setting.Substring(0, colon), out var id) || id == 0) return false;
                 Me = id; MyName = setting.Substring(colon + 1);
                 Names[id] = MyName;
                 _listener = new TcpListener(IPAddress.Loopback, 0);
