@@ -29,6 +29,15 @@ static class Game
 
     public static CoopSession Session => CoopSession.Instance;
 
+    /// <summary>A fresh run, with the room built for it.</summary>
+    public static GameplayData NewRun()
+    {
+        Start();
+        StandInGame.StartRun();
+        Frames(4);
+        return GameplayData.Instance;
+    }
+
     public static void Frames(int n, float dt = 1f / 60f)
     {
         for (int i = 0; i < n; i++)

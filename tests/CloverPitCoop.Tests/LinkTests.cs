@@ -70,13 +70,7 @@ public class LinkTests
     [Fact]
     public void TheJoinerPlaysByTheHostsRulesUntilItIsRemoved()
     {
-        // The session joins here; the test is the host.
-        Game.Start();
-        Game.Session.Disconnect();
-        int port = PartnerPeer.FreePort();
-        using var host = PartnerPeer.Host(port);
-        Game.Session.JoinDirect("127.0.0.1", port);
-        Assert.True(Game.RunUntil(() => Game.Session.IsLinked, 10f, () => { if (host.T.IsConnected && !host.Has(MsgType.StationRequest)) host.Hello("Hana"); }));
+        using var host = PartnerPeer.HostForSession("Hana");
         var shared = new SharedSettings();
         shared.rules.debtMultiplier = 7;
         shared.layout.atm.position = new UnityEngine.Vector3(1f, 2f, 3f);

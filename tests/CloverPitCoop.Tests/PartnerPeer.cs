@@ -42,6 +42,19 @@ sealed class PartnerPeer : IDisposable
         return p;
     }
 
+    /// <summary>This partner hosts; the session joins it, and both say hello until linked.</summary>
+    public static PartnerPeer HostForSession(string name = "Hana")
+    {
+        Game.Start();
+        Game.Session.Disconnect();
+        int port = FreePort();
+        var p = Host(port);
+        p._endsSession = true;
+        Game.Session.JoinDirect("127.0.0.1", port);
+        Assert(Game.RunUntil(() => Game.Session.IsLinked, 10f, () => { if (p.T.IsConnected && !p.Has(MsgType.StationRequest)) p.Hello(name); }), "link");
+        return p;
+    }
+
     static void Assert(bool ok, string what) { if (!ok) throw new Exception(what + " did not happen"); }
 
     public void Poll() => T.Poll(m => Got.Add(m));
