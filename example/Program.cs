@@ -1,5 +1,5 @@
 // The start: does the host program's part for one player. It plays BepInEx (the config folder,
-// the plug-in on a GameObject) and the game (loads the stand-in room, starts a run), then runs
+// the plug-in on a GameObject) and the game (a run: the stand-in room loaded afresh), then runs
 // frames until told to quit. Each line typed is input for the next frame: a key name (F6,
 // DownArrow, Return, Escape, F7, F8, ...) is pressed, other text is typed; "show" prints the
 // visible UI texts, "quit" ends. Two of these, with two config folders, are two players.
@@ -16,8 +16,9 @@ string configDir = Path.GetFullPath(args.Length > 0 ? args[0] : "player1");
 Directory.CreateDirectory(configDir);
 BepInEx.Paths.ConfigPath = configDir;
 
-new GameObject("BepInEx_Manager").AddComponent<CloverPitCoop.Plugin>();
-StandInGame.LoadRoom();
+var loader = new GameObject("BepInEx_Manager");
+UnityEngine.Object.DontDestroyOnLoad(loader);
+loader.AddComponent<CloverPitCoop.Plugin>();
 StandInGame.StartRun();
 
 var lines = new ConcurrentQueue<string>();

@@ -393,14 +393,16 @@ namespace Panik
             if (string.IsNullOrEmpty(name)) return null;
             if (!_prefabs.TryGetValue(name, out var go) || go == null)
             {
-                if (name.StartsWith("Symbol ")) return _prefabs[name] = StandInGame.SymbolPrefab(name);
-                go = new GameObject(name);
+                if (name.StartsWith("Symbol ")) go = StandInGame.SymbolPrefab(name);
+                else go = new GameObject(name);
+                UnityEngine.Object.DontDestroyOnLoad(go);
+                _prefabs[name] = go;
+                if (name.StartsWith("Symbol ")) return go;
                 go.SetActive(false);
                 var fx = new GameObject("Particles");
                 fx.transform.SetParent(go.transform, false);
                 fx.AddComponent<ParticleSystem>();
                 fx.AddComponent<ParticleSystemRenderer>();
-                _prefabs[name] = go;
             }
             return go;
         }

@@ -10,9 +10,10 @@ public static class StandInGame
 {
     static Mesh _box;
 
-    /// <summary>Loads the room scene: the Room, its cameras, UI and game scripts.</summary>
+    /// <summary>Loads the room scene: the Room, its cameras, UI and game scripts. The previous scene goes.</summary>
     public static GameObject LoadRoom()
     {
+        UnityEngine.SceneManagement.SceneManager.LoadScene("Room");
         PlatformAPI.instance = new PlatformAPI_Noone();
         var room = new GameObject("Room");
         var t = room.transform;
@@ -122,10 +123,11 @@ public static class StandInGame
         return room;
     }
 
-    /// <summary>Starts a run: the game's master object, whose Start opens the run data.</summary>
+    /// <summary>Starts a run as the game does: the room scene is loaded afresh, with the game's master
+    /// object, whose Start opens the run data.</summary>
     public static GameplayMaster StartRun()
     {
-        if (GameplayMaster.instance != null) Object.Destroy(GameplayMaster.instance.gameObject);
+        LoadRoom();
         return new GameObject("GameplayMaster").AddComponent<GameplayMaster>();
     }
 

@@ -87,7 +87,12 @@ namespace UnityEngine
             else obj._destroyed = true;
         }
 
-        public static void DontDestroyOnLoad(Object target) { }
+        /// <summary>The object's root survives scene loads.</summary>
+        public static void DontDestroyOnLoad(Object target)
+        {
+            var go = target as GameObject ?? (target as Component)?.gameObject;
+            if (go != null) go.transform.root.gameObject._dontDestroyOnLoad = true;
+        }
 
         public static T[] FindObjectsByType<T>(FindObjectsInactive inactive, FindObjectsSortMode sort) where T : Object => Scene.All<T>(inactive == FindObjectsInactive.Include).ToArray();
         public static T[] FindObjectsByType<T>(FindObjectsSortMode sort) where T : Object => Scene.All<T>(false).ToArray();
@@ -117,7 +122,7 @@ namespace UnityEngine
     public class GameObject : Object
     {
         internal readonly List<Component> _components = new List<Component>();
-        internal bool _pendingDestroy;
+        internal bool _pendingDestroy, _dontDestroyOnLoad;
         bool _active = true;
         public int layer { get; set; }
         public string tag { get; set; } = "Untagged";

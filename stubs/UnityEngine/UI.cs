@@ -7,8 +7,22 @@ namespace UnityEngine.SceneManagement
 {
     public struct Scene
     {
-        public string name => "Game";
+        public string name => SceneManager.Current;
         public bool IsValid() => true;
+    }
+
+    public static class SceneManager
+    {
+        internal static string Current = "";
+        /// <summary>Unloads the scene: every root object not kept with DontDestroyOnLoad is destroyed.
+        /// The caller then builds the new scene's objects.</summary>
+        public static void LoadScene(string sceneName)
+        {
+            foreach (var go in UnityEngine.Scene.Objects.ToArray())
+                if (!go._destroyed && go.transform.parent == null && !go._dontDestroyOnLoad) Object.DestroyImmediate(go);
+            Current = sceneName;
+        }
+        public static Scene GetActiveScene() => default;
     }
 }
 

@@ -21,8 +21,9 @@ static class Game
         BepInEx.Logging.ManualLogSource.LineLogged += (level, line) => { lock (Log) Log.Add(level + ": " + line); };
         ConfigDir = Directory.CreateTempSubdirectory("coop-test").FullName;
         Paths.ConfigPath = ConfigDir;
-        new GameObject("BepInEx_Manager").AddComponent<Plugin>();
-        StandInGame.LoadRoom();
+        var loader = new GameObject("BepInEx_Manager");
+        UnityEngine.Object.DontDestroyOnLoad(loader);
+        loader.AddComponent<Plugin>();
         StandInGame.StartRun();
         Frames(4);
     }
