@@ -914,7 +914,7 @@ namespace CloverPitCoop
             byte[] jpg = r.ReadBytes(len);
 
             // A live screen rig already shows the partner's screens; streamed frames are not used then.
-            if (VisualCopy.LiveScreenRigs.Count > 0) return;
+            if (VisualCopy.LiveScreenRigs.Any(rig => rig != null)) return;
             // Never allocate a huge texture for a bogus size, or decode a bogus jpg.
             if (!JpegSizeOk(jpg, 2048)) return;
             FindImageApi();
@@ -1500,7 +1500,7 @@ namespace CloverPitCoop
                 foreach (UnityEngine.Behaviour a in copy.GetComponentsInChildren<UnityEngine.Behaviour>(true))
                     if (a != null && a.GetType().Name == "Animator") a.enabled = false;
                 // Made inert while still inactive, then shown.
-                VisualCopy.MakeInert(_cardHolder);
+                VisualCopy.MakeInert(_cardHolder, screens: false);
                 _cardHolder.SetActive(true);
             }
             finally { if (spawned != null) CardScript.PoolDestroy(spawned); } // the spawned card was only a template
@@ -1613,7 +1613,7 @@ namespace CloverPitCoop
                 if (!it.onMachine) sizedBy.Add((copy, wp));
             }
             // Every copy is made inert before the holder is switched on.
-            VisualCopy.MakeInert(_charmsHolder);
+            VisualCopy.MakeInert(_charmsHolder, screens: false);
             _charmsHolder.SetActive(true);
 
             // The question marks take the average height of the known copies, and their average

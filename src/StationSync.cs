@@ -597,13 +597,14 @@ namespace CloverPitCoop
                     if (SlotScreenSync.IsReelColumn(cur)) return;
                     // A missing "(Clone)" child is made on demand.
                     Transform next = null;
+                    int left = index;
                     for (int c = 0; c < cur.childCount; c++)
                     {
                         Transform ch = cur.GetChild(c);
                         if (ch.name != name) continue;
                         // Picks the child whose zero-based position among same-named siblings
                         // equals index.
-                        if (index-- == 0) { next = ch; break; }
+                        if (left-- == 0) { next = ch; break; }
                     }
                     // Only "(Clone)" names can be created. Any other miss leaves the target
                     // unresolved.

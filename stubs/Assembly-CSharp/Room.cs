@@ -111,11 +111,6 @@ public static class StandInGame
         side.rightPromptHolder = (RectTransform)new GameObject("Right Prompt", typeof(RectTransform)).transform;
         side.rightPromptHolder.SetParent(ui.transform, false);
         new GameObject("Toy Phone UI").AddComponent<ToyPhoneUIScript>();
-        var red = Box("Red Button", null, new Vector3(0.9f, 3.3f, 2.3f), new Vector3(0.2f, 0.1f, 0.2f));
-        var rb = red.gameObject.AddComponent<RedButtonScript>();
-        rb.buttonRenderer = red.GetComponent<Renderer>();
-        rb.buttonBaseRenderer = Box("Red Button Base", red, Vector3.zero, new Vector3(0.3f, 0.05f, 0.3f)).GetComponent<Renderer>();
-        rb.buttonMaterial_Off = new Material(Shader.Find("Standard")) { name = "Red Button Off" };
 
         foreach (var (id, pos) in new[] { (PowerupScript.Identifier.Head, new Vector3(-0.5f, 3.6f, 2.5f)), (PowerupScript.Identifier.Arm_Left, new Vector3(0.5f, 3.6f, 2.5f)) })
             Charm(id, PowerupScript.Category.Skeleton, null, pos);
@@ -194,6 +189,12 @@ public static class StandInGame
         var phone = Box("Toy Phone", table, new Vector3(1.2f, 3.1f, -0.3f), new Vector3(0.3f, 0.15f, 0.5f));
         phone.gameObject.AddComponent<ToyPhoneScript>();
         Box("Deck Box & Altar", table, new Vector3(-1.2f, 3.1f, 0f), new Vector3(0.4f, 0.3f, 0.4f));
+
+        var red = Box("Red Button", table, new Vector3(0.9f, 3.05f, -0.6f), new Vector3(0.2f, 0.1f, 0.2f));
+        var rb = red.gameObject.AddComponent<RedButtonScript>();
+        rb.buttonRenderer = red.GetComponent<Renderer>();
+        rb.buttonBaseRenderer = Box("Red Button Base", red, Vector3.zero, new Vector3(0.3f, 0.05f, 0.3f)).GetComponent<Renderer>();
+        rb.buttonMaterial_Off = new Material(Shader.Find("Standard")) { name = "Red Button Off" };
     }
 
     /// <summary>A symbol as the game's pool holds it: body, modifier holders, the script.</summary>

@@ -80,6 +80,16 @@ sealed class PartnerPeer : IDisposable
         T.Send(ms.ToArray());
     }
 
+    /// <summary>Sends the newest message of that kind back: the partner's room is a copy of ours,
+    /// so what we send is what they would.</summary>
+    public bool Echo(MsgType t)
+    {
+        Poll();
+        var m = Got.FindLast(x => x.Length > 0 && x[0] == (byte)t);
+        if (m != null) T.Send(m);
+        return m != null;
+    }
+
     public void Hello(string name, string version = "0.9.23", bool dlc = false) =>
         Send(MsgType.Hello, w => { w.Write(name); w.Write(version); w.Write(dlc); });
 
