@@ -90,6 +90,16 @@ sealed class PartnerPeer : IDisposable
         return m != null;
     }
 
+    /// <summary>Sends every message of that kind received so far back, in order, and forgets them.</summary>
+    public int EchoAll(MsgType t)
+    {
+        Poll();
+        var all = Got.FindAll(x => x.Length > 0 && x[0] == (byte)t);
+        foreach (var m in all) T.Send(m);
+        Got.RemoveAll(x => x.Length > 0 && x[0] == (byte)t);
+        return all.Count;
+    }
+
     public void Hello(string name, string version = "0.9.23", bool dlc = false) =>
         Send(MsgType.Hello, w => { w.Write(name); w.Write(version); w.Write(dlc); });
 
