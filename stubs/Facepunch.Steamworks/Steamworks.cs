@@ -93,7 +93,7 @@ namespace Steamworks
             lock (Client.Lock)
             {
                 Client.Accepted.Add(user.Value);
-                foreach (var p in Client.Pending.Where(p => p.from == user.Value).ToList()) Client.Queues[p.channel].Enqueue(new P2Packet { SteamId = user, Data = p.data });
+                foreach (var p in Client.Pending.Where(p => p.from == user.Value).ToList()) Client.Queue(p.channel).Enqueue(new P2Packet { SteamId = user, Data = p.data });
                 Client.Pending.RemoveAll(p => p.from == user.Value);
             }
             return true;
@@ -192,25 +192,84 @@ namespace Steamworks
             try { return int.Parse(File.ReadAllLines(Path.Combine(Dir, user.Value + ".user"))[0]); } catch { return 0; }
         }
 
-        /// <summary>Sends one message to a user; reply, when given, reads their answer.</summary>
+        static readonly Dictionary<ulong, (TcpClient client, Stream stream, int port)> _links = new Dictionary<ulong, (TcpClient, Stream, int)>();
+
+        static byte[] Frame(Action<BinaryWriter> write)
+        {
+            var ms = new MemoryStream();
+            var w = new BinaryWriter(ms);
+            w.Write(0);
+            write(w);
+            w.Flush();
+            var b = ms.ToArray();
+            BitConverter.GetBytes(b.Length - 4).CopyTo(b, 0);
+            return b;
+        }
+
+        static byte[] ReadFrame(Stream s)
+        {
+            var head = ReadExactly(s, 4);
+            return head == null ? null : ReadExactly(s, BitConverter.ToInt32(head, 0));
+        }
+
+        static byte[] ReadExactly(Stream s, int n)
+        {
+            var buf = new byte[n];
+            for (int got = 0; got < n;)
+            {
+                int k = s.Read(buf, got, n - got);
+                if (k <= 0) return null;
+                got += k;
+            }
+            return buf;
+        }
+
+        /// <summary>Sends one message to a user over a connection kept open for them; reply, when
+        /// given, asks on a connection of its own and reads their answer.</summary>
         internal static bool Post(SteamId to, Action<BinaryWriter> write, Action<BinaryReader> reply = null)
         {
             int port = PortOf(to);
             if (port == 0) return false;
-            try
+            var frame = Frame(write);
+            if (reply != null)
             {
-                using var c = new TcpClient();
-                c.Connect(IPAddress.Loopback, port);
-                using var s = c.GetStream();
-                var w = new BinaryWriter(s);
-                write(w);
-                w.Flush();
-                c.Client.Shutdown(SocketShutdown.Send);
-                if (reply != null) reply(new BinaryReader(s));
-                else s.ReadByte();
-                return true;
+                try
+                {
+                    using var c = new TcpClient();
+                    c.Connect(IPAddress.Loopback, port);
+                    using var s = c.GetStream();
+                    s.Write(frame, 0, frame.Length);
+                    var answer = ReadFrame(s);
+                    if (answer == null) return false;
+                    reply(new BinaryReader(new MemoryStream(answer)));
+                    return true;
+                }
+                catch (Exception) { return false; }
             }
-            catch (Exception) { return false; }
+            lock (_links)
+            {
+                for (int attempt = 0; attempt < 2; attempt++)
+                {
+                    try
+                    {
+                        // A user who started again listens on another port: the old connection goes.
+                        if (_links.TryGetValue(to.Value, out var link) && link.port != port) { link.client.Close(); _links.Remove(to.Value); }
+                        if (!_links.TryGetValue(to.Value, out link))
+                        {
+                            var c = new TcpClient { NoDelay = true };
+                            c.Connect(IPAddress.Loopback, port);
+                            _links[to.Value] = link = (c, c.GetStream(), port);
+                        }
+                        link.stream.Write(frame, 0, frame.Length);
+                        return true;
+                    }
+                    catch (Exception)
+                    {
+                        if (_links.TryGetValue(to.Value, out var dead)) { dead.client.Close(); _links.Remove(to.Value); }
+                    }
+                }
+                return false;
+            }
         }
 
         static void Listen()
@@ -219,22 +278,37 @@ namespace Steamworks
             {
                 TcpClient c;
                 try { c = _listener.AcceptTcpClient(); } catch { return; }
-                try
-                {
-                    using (c)
-                    using (var s = c.GetStream())
-                    {
-                        var r = new BinaryReader(s);
-                        var w = new BinaryWriter(s);
-                        Handle((Kind)r.ReadByte(), r, w);
-                        w.Flush();
-                    }
-                }
-                catch (Exception) { }
+                new Thread(() => Serve(c)) { IsBackground = true, Name = "Steam stand-in peer" }.Start();
             }
         }
 
-        static void Handle(Kind kind, BinaryReader r, BinaryWriter w)
+        /// <summary>Handles the messages of one connection in order; an answer goes back as a frame.</summary>
+        static void Serve(TcpClient c)
+        {
+            try
+            {
+                using (c)
+                using (var s = c.GetStream())
+                {
+                    byte[] m;
+                    while ((m = ReadFrame(s)) != null)
+                    {
+                        var answer = new MemoryStream();
+                        var w = new BinaryWriter(answer);
+                        var r = new BinaryReader(new MemoryStream(m));
+                        if (Handle((Kind)r.ReadByte(), r, w))
+                        {
+                            w.Flush();
+                            var b = Frame(x => x.Write(answer.ToArray()));
+                            s.Write(b, 0, b.Length);
+                        }
+                    }
+                }
+            }
+            catch (Exception) { }
+        }
+
+        static bool Handle(Kind kind, BinaryReader r, BinaryWriter w)
         {
             switch (kind)
             {
@@ -243,8 +317,7 @@ namespace Steamworks
                         ulong lobby = r.ReadUInt64(), from = r.ReadUInt64(); string name = r.ReadString();
                         lock (Lock) { Names[from] = name; if (!Lobbies.ContainsKey(lobby)) Lobbies[lobby] = new LobbyState { Owner = from, Members = { from } }; }
                         Callbacks.Enqueue(() => SteamFriends.RaiseJoinRequested(new Lobby(lobby), from));
-                        w.Write((byte)0);
-                        break;
+                        return false;
                     }
                 case Kind.Join:
                     {
@@ -268,7 +341,7 @@ namespace Steamworks
                             }
                         }
                         if (result == RoomEnter.Success) Callbacks.Enqueue(() => SteamMatchmaking.RaiseJoined(new Lobby(lobby), new Friend(who)));
-                        break;
+                        return true;
                     }
                 case Kind.Leave:
                     {
@@ -276,8 +349,7 @@ namespace Steamworks
                         bool known;
                         lock (Lock) known = Lobbies.TryGetValue(lobby, out var st) && st.Members.Remove(who);
                         if (known) Callbacks.Enqueue(() => SteamMatchmaking.RaiseLeft(new Lobby(lobby), new Friend(who)));
-                        w.Write((byte)0);
-                        break;
+                        return false;
                     }
                 case Kind.Packet:
                     {
@@ -289,10 +361,10 @@ namespace Steamworks
                             else { ask = !Pending.Any(p => p.from == from); Pending.Add((from, channel, data)); }
                         }
                         if (ask) Callbacks.Enqueue(() => SteamNetworking.RaiseSessionRequest(from));
-                        w.Write((byte)0);
-                        break;
+                        return false;
                     }
             }
+            return false;
         }
     }
 }

@@ -100,7 +100,7 @@ public class ConfigTests
         string before = File.ReadAllText(path);
         try
         {
-            p.Got.Clear();
+            p.Forget();
             File.WriteAllText(path, before.Replace("\"debtMultiplier\": 2", "\"debtMultiplier\": 4")
                                           .Replace("\"atm\": {\n            \"position\": {\n                \"x\": 4,", "\"atm\": {\n            \"position\": {\n                \"x\": 3.5,"));
             Assert.True(Game.RunUntil(() => Plugin.Cfg.rules.debtMultiplier == 4));

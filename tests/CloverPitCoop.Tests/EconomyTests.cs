@@ -21,7 +21,7 @@ public class EconomyTests
         var before = Coins(run);
         Delta(p, 25, 0, 1, 1);
         Assert.True(Game.RunUntil(() => Coins(run) == before + 25));
-        p.Got.Clear();
+        p.Forget();
         GameplayData.CoinsAdd(7);
         Assert.True(Game.RunUntil(() => p.Has(MsgType.EconomyDelta)));
         Assert.Equal(7, p.Last(MsgType.EconomyDelta).ReadBig());
@@ -55,7 +55,7 @@ public class EconomyTests
         Assert.Equal(9, Tickets(run));
         Assert.Contains("Shared money synced with the host.", Game.Session.Toasts);
 
-        host.Got.Clear();
+        host.Forget();
         GameplayData.CoinsAdd(30);
         Assert.True(Game.RunUntil(() => host.Has(MsgType.EconomyDelta)));
         var d = host.Last(MsgType.EconomyDelta);

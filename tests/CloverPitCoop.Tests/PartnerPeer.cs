@@ -59,6 +59,9 @@ sealed class PartnerPeer : IDisposable
 
     public void Poll() => T.Poll(m => Got.Add(m));
 
+    /// <summary>Drops everything received so far, including what is still waiting in the transport.</summary>
+    public void Forget() { Poll(); Got.Clear(); }
+
     public bool Has(MsgType t) { Poll(); return Got.Exists(m => m.Length > 0 && m[0] == (byte)t); }
 
     /// <summary>The newest message of that kind, past its type byte.</summary>

@@ -16,7 +16,7 @@ public class PhoneSoundDlcTests
         using var p = PartnerPeer.LinkToHost("Bob");
         var ours = new List<AbilityScript.Identifier> { AbilityScript.Identifier.ExtraRound };
         Assert.True(Game.RunUntil(() => p.Has(MsgType.PhoneHistory), 5f, () => p.Status()));
-        p.Got.Clear();
+        p.Forget();
         run.phoneAbilitiesPickHistory = ours;
         Assert.True(Game.RunUntil(() => p.Has(MsgType.PhoneHistory), 5f, () => p.Status()));
         var sent = p.Last(MsgType.PhoneHistory);
@@ -58,7 +58,7 @@ public class PhoneSoundDlcTests
 
         Sound.Played.Clear();
         var ours = p.Got.FindLast(m => m[0] == (byte)MsgType.Sound);
-        p.Got.Clear();
+        p.Forget();
         for (int i = 0; i < 30; i++) p.T.Send(ours);
         Game.RunUntil(() => Sound.Played.Count >= Plugin.Cfg.sync.maxSoundsPerSecond, 3f);
         Game.Frames(2);

@@ -140,7 +140,7 @@ public class RulesTests
             p.Send(MsgType.SkeletonPiece, w => w.Write("Arm_Left"));
             Assert.True(Game.RunUntil(() => PowerupScript.IsEquipped(PowerupScript.Identifier.Arm_Left)));
             Assert.Contains("Bob found a limb. It's on your skeleton too.", Game.Session.Toasts);
-            p.Got.Clear();
+            p.Forget();
             Assert.True(PowerupScript.Equip(PowerupScript.Identifier.Head, false, false));
             Assert.True(Game.RunUntil(() => p.Has(MsgType.SkeletonPiece)));
             Assert.Equal("Head", p.Last(MsgType.SkeletonPiece).ReadString());

@@ -60,7 +60,7 @@ public class ViewTests
         Assert.True(Game.RunUntil(() => p.Has(MsgType.Charms), 10f, () => p.Status()));
         Assert.True(p.Echo(MsgType.Charms));
         Assert.True(Game.RunUntil(() => GameObject.Find("Coop Partner Charms") != null, 5f, () => p.Status()));
-        p.Got.Clear();
+        p.Forget();
         Assert.True(Game.RunUntil(() => p.Has(MsgType.ScreenFrame), 5f, () => p.Status()));
         Assert.Equal("SlotScreen", p.Last(MsgType.ScreenFrame).ReadString());
     }
@@ -113,9 +113,9 @@ public class ViewTests
         var holder = DeckBoxScript.instance.summonedCardHolder;
         CardScript.PoolSpawn(RunModifierScript.Identifier.card_03, 1f, holder);
         Panik.Data.game.foilLevels[RunModifierScript.Identifier.card_03] = 2;
-        Assert.True(Game.RunUntil(() => p.Has(MsgType.Card), 10f, () => p.Status()));
+        Assert.True(Game.RunUntil(() => p.Last(MsgType.Card)?.ReadString() == "card_03", 10f, () => p.Status()));
         var card = p.Last(MsgType.Card);
-        Assert.Equal("card_03", card.ReadString());
+        card.ReadString();
         Assert.Equal(2, card.ReadInt32());
         p.Echo(MsgType.Card);
         Assert.True(Game.RunUntil(() => GameObject.Find("Coop Partner Card") != null, 5f, () => p.Status()));
