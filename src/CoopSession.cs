@@ -318,6 +318,8 @@ internal class CoopSession : MonoBehaviour
         // carries on.
         try { Transport.Poll(Handle); }
         catch (Exception e) { Plugin.Log.LogError("Receive error: " + e); }
+        // A message may have ended the link (a Kick or a denial on a joiner).
+        if (Transport == null) return;
 
         float now = Time.unscaledTime;
         // Steam transports get Hellos even before reporting connected; other transports get them
@@ -485,6 +487,9 @@ internal class CoopSession : MonoBehaviour
     private void Handle(byte[] data)
     {
         /* A corrupted or hostile message must never be able to take down the game. */
+        // Messages still queued behind one that ended the link (a Kick or a denial) belong to a
+        // transport that is gone.
+        if (Transport == null) return;
         try { HandleUnsafe(data); }
         catch (Exception e) { Plugin.Log.LogWarning("Co-op: bad message from partner skipped: " + e.Message); }
     }

@@ -157,7 +157,8 @@ internal sealed class TcpTransport : ITransport
     {
         var link = _link;
         if (link == null) return;
-        while (link.Inbox.TryDequeue(out var m)) onMessage(m);
+        // Stops once the partner is dropped, so nothing queued behind a Kick is handed on.
+        while (_link == link && link.Inbox.TryDequeue(out var m)) onMessage(m);
     }
 
     /// <summary>Queues the message; without a partner it is dropped. Both kinds share the one ordered stream.</summary>

@@ -80,9 +80,13 @@ public class LinkTests
         Assert.Equal(new UnityEngine.Vector3(1f, 2f, 3f), UnityEngine.GameObject.Find("Room/ATM").transform.position);
         Assert.DoesNotContain("\"debtMultiplier\": 7", File.ReadAllText(Path.Combine(Game.ConfigDir, "CloverPitCoop.json")));
 
+        // A Hello queued behind the Kick belongs to a link that is gone.
         host.Send(MsgType.Kick, w => w.Write("kicked"));
+        host.Hello("Hana");
         Assert.True(Game.RunUntil(() => Game.Session.Transport == null));
-        Assert.Contains("Hana removed you from the game (kicked).", Game.Session.Toasts);
+        Game.Frames(2);
+        Assert.Equal("Hana removed you from the game (kicked).", Game.Session.Toasts[^1]);
+        Assert.False(Game.Session.HelloReceived);
         Assert.False(Plugin.Cfg.UsingHostSettings);
         Assert.Equal(2, Plugin.Cfg.rules.debtMultiplier);
     }
