@@ -1,8 +1,9 @@
 // The start: does the host program's part for one player. It plays BepInEx (the config folder,
 // the plug-in on a GameObject) and the game (a run: the stand-in room loaded afresh), then runs
 // frames until told to quit. Each line typed is input for the next frame: a key name (F6,
-// DownArrow, Return, Escape, F7, F8, ...) is pressed, other text is typed; "show" prints the
-// visible UI texts, "quit" ends. Two of these, with two config folders, are two players.
+// DownArrow, Return, Escape, F7, F8, ...) is pressed, "click X Y" clicks the mouse at that screen
+// point (1920x1080, from the bottom left), other text is typed; "show" prints the visible UI texts,
+// "quit" ends. Two of these, with two config folders, are two players.
 using System;
 using System.Collections.Concurrent;
 using System.Diagnostics;
@@ -34,7 +35,9 @@ while (true)
     {
         string cmd = line.Trim();
         if (cmd == "quit") return;
+        var click = Regex.Match(cmd, @"^click (\d+) (\d+)$");
         if (cmd == "show") Show();
+        else if (click.Success) Input.Click(new Vector3(int.Parse(click.Groups[1].Value), int.Parse(click.Groups[2].Value), 0f));
         else if (Enum.TryParse(cmd, true, out KeyCode key) && !int.TryParse(cmd, out _))
         {
             Input.Press(key);

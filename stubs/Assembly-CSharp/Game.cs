@@ -31,8 +31,6 @@ public class GameplayData
 
     public static BigInteger CoinsGet() => Instance?.coins ?? 0;
     public static BigInteger DepositGet() => Instance?.depositedCoins ?? 0;
-    public static BigInteger InterestEarnedGet() => Instance?.interestEarned ?? 0;
-    public static long CloverTicketsGet() => Instance?.cloverTickets ?? 0;
     public static bool HasDepositedSomething() => DepositGet() > 30;
 
     public static void CoinsAdd(BigInteger value) { if (Instance != null) Instance.coins += value; }
@@ -118,7 +116,6 @@ public class GameplayMaster : MonoBehaviour
     public void FCall_DoorOpenTry() { if (DoorScript.IsInConditionToUnlock()) { DoorOpened = true; phase = GamePhase.Win; } }
 
     public static bool DeathCountdownHasStarted() => _deathCountdown;
-    public static void DeathCountdownStart() => _deathCountdown = true;
     public static void DeathCountdownResetRequest(bool reset) { if (reset) _deathCountdown = false; }
 }
 

@@ -43,8 +43,6 @@ namespace BepInEx.Logging
             LineLogged?.Invoke(level, data?.ToString() ?? "");
         }
         public void LogInfo(object data) => Write("Info", data);
-        public void LogMessage(object data) => Write("Message", data);
-        public void LogDebug(object data) => Write("Debug", data);
         public void LogWarning(object data) => Write("Warning", data);
         public void LogError(object data) => Write("Error", data);
     }

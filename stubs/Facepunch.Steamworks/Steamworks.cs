@@ -386,13 +386,11 @@ namespace Steamworks.Data
 
         public Friend Owner => new Friend(State?.Owner ?? default);
         public IEnumerable<Friend> Members { get { lock (Client.Lock) return State?.Members.Select(m => new Friend(m)).ToList() ?? new List<Friend>(); } }
-        public int MemberCount => Members.Count();
 
         public bool SetData(string key, string value) { var s = State; if (s == null || s.Owner != Client.Me) return false; lock (Client.Lock) s.Data[key] = value; return true; }
         public string GetData(string key) { var s = State; lock (Client.Lock) return s != null && s.Data.TryGetValue(key, out var v) ? v : ""; }
         public bool SetFriendsOnly() => State?.Owner == Client.Me;
         public bool SetPrivate() => State?.Owner == Client.Me;
-        public bool SetPublic() => State?.Owner == Client.Me;
         public bool SetJoinable(bool b) { var s = State; if (s == null || s.Owner != Client.Me) return false; s.Joinable = b; return true; }
 
         /// <summary>Asks the lobby's owner to let this user in.</summary>

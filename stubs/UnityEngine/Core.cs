@@ -142,7 +142,6 @@ namespace UnityEngine
         public GameObject gameObject => this;
         public bool activeSelf => _active;
         public bool activeInHierarchy => _active && !_destroyed && (transform.parent == null || transform.parent.gameObject.activeInHierarchy);
-        public bool isStatic { get; set; }
         public SceneManagement.Scene scene => default;
 
         public void SetActive(bool value)
@@ -363,13 +362,11 @@ namespace UnityEngine
         public Vector3 localPosition { get => _lp; set => _lp = value; }
         public Quaternion localRotation { get => _lr; set => _lr = value.normalized; }
         public Vector3 localScale { get => _ls; set => _ls = value; }
-        public Vector3 localEulerAngles { get => _lr.eulerAngles; set => _lr = Quaternion.Euler(value); }
         public Transform parent { get => _parent; set => SetParent(value, true); }
         public Transform root { get { var t = this; while (t._parent != null) t = t._parent; return t; } }
         public int childCount => Children.Count;
         public Transform GetChild(int i) => Children[i];
         public IEnumerator GetEnumerator() => Children.ToArray().GetEnumerator();
-        public bool hasChanged { get; set; }
 
         public Matrix4x4 localToWorldMatrix => _parent == null ? Matrix4x4.TRS(_lp, _lr, _ls) : _parent.localToWorldMatrix * Matrix4x4.TRS(_lp, _lr, _ls);
         public Matrix4x4 worldToLocalMatrix => localToWorldMatrix.inverse;
@@ -399,13 +396,8 @@ namespace UnityEngine
 
         public Vector3 TransformPoint(Vector3 p) => localToWorldMatrix.MultiplyPoint3x4(p);
         public Vector3 InverseTransformPoint(Vector3 p) => worldToLocalMatrix.MultiplyPoint3x4(p);
-        public Vector3 TransformDirection(Vector3 d) => rotation * d;
-        public Vector3 InverseTransformDirection(Vector3 d) => Quaternion.Inverse(rotation) * d;
-        public Vector3 TransformVector(Vector3 v) => localToWorldMatrix.MultiplyVector(v);
-        public Vector3 InverseTransformVector(Vector3 v) => worldToLocalMatrix.MultiplyVector(v);
 
         public void SetPositionAndRotation(Vector3 p, Quaternion r) { position = p; rotation = r; }
-        public void SetLocalPositionAndRotation(Vector3 p, Quaternion r) { _lp = p; localRotation = r; }
         public void Translate(Vector3 d) => position += rotation * d;
         public void Translate(Vector3 d, Space s) => position += s == Space.World ? d : rotation * d;
         public void Rotate(Vector3 e) => Rotate(e, Space.Self);
@@ -413,12 +405,6 @@ namespace UnityEngine
         public void Rotate(float x, float y, float z) => Rotate(new Vector3(x, y, z));
         public void Rotate(float x, float y, float z, Space s) => Rotate(new Vector3(x, y, z), s);
         public void Rotate(Vector3 axis, float angle, Space s) { if (s == Space.Self) localRotation = _lr * Quaternion.AngleAxis(angle, axis); else rotation = Quaternion.AngleAxis(angle, axis) * rotation; }
-        public void RotateAround(Vector3 point, Vector3 axis, float angle)
-        {
-            var q = Quaternion.AngleAxis(angle, axis);
-            position = point + q * (position - point);
-            rotation = q * rotation;
-        }
         public void LookAt(Vector3 target) => LookAt(target, Vector3.up);
         public void LookAt(Vector3 target, Vector3 worldUp) { var d = target - position; if (d.sqrMagnitude > 0) rotation = Quaternion.LookRotation(d, worldUp); }
         public void LookAt(Transform target) => LookAt(target.position);
@@ -440,9 +426,6 @@ namespace UnityEngine
         }
         public int GetSiblingIndex() => _parent == null ? 0 : _parent.Children.IndexOf(this);
         public void SetSiblingIndex(int i) { if (_parent == null) return; _parent.Children.Remove(this); _parent.Children.Insert(Mathf.Clamp(i, 0, _parent.Children.Count), this); }
-        public void SetAsLastSibling() => SetSiblingIndex(int.MaxValue);
-        public void SetAsFirstSibling() => SetSiblingIndex(0);
-        public void DetachChildren() { foreach (var c in Children.ToArray()) c.SetParent(null); }
         public bool IsChildOf(Transform p) { for (var t = this; t != null; t = t._parent) if (t == p) return true; return false; }
 
         /// <summary>Finds a child by name, or by a path of names separated by '/'.</summary>
@@ -457,7 +440,6 @@ namespace UnityEngine
             }
             return t;
         }
-        public Transform FindChild(string n) => Find(n);
 
         internal void Walk(Action<Transform> act, bool includeInactive = true)
         {
@@ -546,9 +528,7 @@ namespace UnityEngine
         }
         public void StopCoroutine(Coroutine co) { if (co != null) { co.Done = true; _routines.Remove(co); } }
         public void StopCoroutine(IEnumerator routine) { foreach (var co in _routines.Where(c => c.Routine == routine).ToArray()) StopCoroutine(co); }
-        public void StopAllCoroutines() { foreach (var co in _routines.ToArray()) co.Done = true; _routines.Clear(); }
         public void Invoke(string method, float time) => EngineLoop.Later(time, () => Send(method));
-        public static void print(object m) => Debug.Log(m);
     }
 
     /// <summary>

@@ -73,25 +73,19 @@ namespace UnityEngine
         readonly Dictionary<string, object> _props = new Dictionary<string, object>();
         public Shader shader { get; set; }
         public int renderQueue { get; set; } = 2000;
-        public string[] shaderKeywords { get; set; } = new string[0];
         public Material(Shader shader) { this.shader = shader; name = shader != null ? shader.name : ""; SetColor("_Color", Color.white); _props["_MainTex"] = null; }
         public Material(Material source) { shader = source.shader; renderQueue = source.renderQueue; name = source.name; foreach (var kv in source._props) _props[kv.Key] = kv.Value; }
         internal override Object CopyAsset() => new Material(this);
         public Color color { get => GetColor("_Color"); set => SetColor("_Color", value); }
         public Texture mainTexture { get => GetTexture("_MainTex"); set => SetTexture("_MainTex", value); }
-        public Vector2 mainTextureScale { get; set; } = Vector2.one;
         public bool HasProperty(string n) => _props.ContainsKey(n);
         public void SetColor(string n, Color c) => _props[n] = c;
         public Color GetColor(string n) => _props.TryGetValue(n, out var v) && v is Color c ? c : default;
         public void SetFloat(string n, float f) => _props[n] = f;
         public float GetFloat(string n) => _props.TryGetValue(n, out var v) && v is float f ? f : 0f;
-        public void SetInt(string n, int i) => _props[n] = (float)i;
         public void SetTexture(string n, Texture t) => _props[n] = t;
         public Texture GetTexture(string n) => _props.TryGetValue(n, out var v) ? v as Texture : null;
         public string[] GetTexturePropertyNames() => _props.Where(kv => kv.Value == null || kv.Value is Texture).Select(kv => kv.Key).ToArray();
-        public void EnableKeyword(string k) { if (!shaderKeywords.Contains(k)) shaderKeywords = shaderKeywords.Concat(new[] { k }).ToArray(); }
-        public void DisableKeyword(string k) => shaderKeywords = shaderKeywords.Where(x => x != k).ToArray();
-        public bool IsKeywordEnabled(string k) => shaderKeywords.Contains(k);
     }
 
     public class Texture : Object
@@ -117,12 +111,10 @@ namespace UnityEngine
         public Color[] GetPixels() => (Color[])_pixels.Clone();
         public Color GetPixel(int x, int y) => _pixels[Mathf.Clamp(y, 0, height - 1) * width + Mathf.Clamp(x, 0, width - 1)];
         public void SetPixels(Color[] px) { if (px.Length != width * height) throw new ArgumentException("pixel count"); _pixels = (Color[])px.Clone(); }
-        public void SetPixel(int x, int y, Color c) => _pixels[y * width + x] = c;
         public void Apply() { }
         public void Apply(bool updateMipmaps) { }
         public void Apply(bool updateMipmaps, bool makeNoLongerReadable) { }
         public bool Reinitialize(int w, int h) { width = w; height = h; _pixels = new Color[w * h]; return true; }
-        public bool Resize(int w, int h) => Reinitialize(w, h);
         /// <summary>Copies pixels from the active render texture.</summary>
         public void ReadPixels(Rect source, int destX, int destY, bool recalculateMipMaps = true)
         {
@@ -157,7 +149,6 @@ namespace UnityEngine
         public static RenderTexture active { get; set; }
         public bool Create() { _created = true; return true; }
         public bool IsCreated() => _created;
-        public void Release() { _created = false; }
         public static RenderTexture GetTemporary(int w, int h, int depth = 0, RenderTextureFormat format = RenderTextureFormat.Default) { var t = new RenderTexture(w, h, depth, format); t.Create(); return t; }
         public static void ReleaseTemporary(RenderTexture t) { }
         internal Color Pixel(int x, int y) => _pixels[Mathf.Clamp(y, 0, height - 1) * width + Mathf.Clamp(x, 0, width - 1)];
@@ -210,9 +201,7 @@ namespace UnityEngine
         }
         public Vector3[] vertices { get => (Vector3[])_vertices.Clone(); set { _vertices = (Vector3[])value.Clone(); } }
         public Vector3[] normals { get => (Vector3[])_normals.Clone(); set => _normals = (Vector3[])value.Clone(); }
-        public Vector4[] tangents { get => (Vector4[])_tangents.Clone(); set => _tangents = (Vector4[])value.Clone(); }
         public Color[] colors { get => (Color[])_colors.Clone(); set => _colors = (Color[])value.Clone(); }
-        public Vector2[] uv { get => _uvs.TryGetValue(0, out var l) ? l.Select(v => new Vector2(v.x, v.y)).ToArray() : new Vector2[0]; set => _uvs[0] = value.Select(v => new Vector4(v.x, v.y, 0, 0)).ToList(); }
         public int[] triangles { get => _submeshes.SelectMany(s => s).ToArray(); set { _submeshes = new List<int[]> { (int[])value.Clone() }; } }
 
         internal override Object CopyAsset()
@@ -239,7 +228,6 @@ namespace UnityEngine
         public void SetTriangles(List<int> t, int submesh, bool calculateBounds) => SetTriangles(t.ToArray(), submesh, calculateBounds);
         public void SetIndices(int[] indices, MeshTopology topology, int submesh, bool calculateBounds = true) => SetTriangles(indices, submesh, calculateBounds);
         public int[] GetTriangles(int submesh) => (int[])_submeshes[submesh].Clone();
-        public int[] GetIndices(int submesh) => GetTriangles(submesh);
         public void RecalculateBounds()
         {
             if (_vertices.Length == 0) { bounds = default; return; }
@@ -258,9 +246,6 @@ namespace UnityEngine
                 }
             _normals = n.Select(v => v.normalized).ToArray();
         }
-        public void RecalculateTangents() { }
-        public void MarkDynamic() { }
-        public void UploadMeshData(bool markNoLongerReadable) { }
 
         // The GPU side: one stream of Float32 positions, then normals; 32-bit indices.
         public VertexAttributeDescriptor[] GetVertexAttributes() => new[] { new VertexAttributeDescriptor(VertexAttribute.Position), new VertexAttributeDescriptor(VertexAttribute.Normal) };
@@ -315,7 +300,6 @@ namespace UnityEngine
     {
         Material[] _materials = new Material[0];
         public bool enabled { get; set; } = true;
-        public bool isVisible => enabled && gameObject.activeInHierarchy;
         public ShadowCastingMode shadowCastingMode { get; set; } = ShadowCastingMode.On;
         public bool receiveShadows { get; set; } = true;
         public int sortingOrder { get; set; }
@@ -340,7 +324,6 @@ namespace UnityEngine
                 return b;
             }
         }
-        public Bounds localBounds => LocalMeshBounds();
         internal virtual Bounds LocalMeshBounds() { var f = GetComponent<MeshFilter>(); return f != null && f.sharedMesh != null ? f.sharedMesh.bounds : default; }
     }
 
@@ -348,11 +331,9 @@ namespace UnityEngine
     public class SkinnedMeshRenderer : Renderer
     {
         public Mesh sharedMesh { get; set; }
-        public Transform rootBone { get; set; }
         public Transform[] bones { get; set; } = new Transform[0];
         public bool updateWhenOffscreen { get; set; }
         internal override Bounds LocalMeshBounds() => sharedMesh != null ? sharedMesh.bounds : default;
-        public void BakeMesh(Mesh m) { if (sharedMesh != null) { m.SetVertices(sharedMesh.vertices); for (int s = 0; s < sharedMesh.subMeshCount; s++) m.SetTriangles(sharedMesh.GetTriangles(s), s); } }
     }
     public class SpriteRenderer : Renderer
     {
@@ -367,7 +348,6 @@ namespace UnityEngine
         bool _playOnAwake = true, _emission = true, _playing;
         public bool isPlaying => _playing;
         public bool isEmitting => _playing && _emission;
-        public bool isStopped => !_playing;
         public void Play() => Play(true);
         public void Play(bool withChildren) { _playing = true; if (withChildren) foreach (var c in GetComponentsInChildren<ParticleSystem>(true)) c._playing = true; }
         public void Stop() => Stop(true, ParticleSystemStopBehavior.StopEmitting);
@@ -399,19 +379,14 @@ namespace UnityEngine
         public int cullingMask { get; set; } = -1;
     }
 
-    public enum CameraClearFlags { Skybox = 1, SolidColor = 2, Depth = 3, Nothing = 4 }
     public class Camera : Behaviour
     {
         public RenderTexture targetTexture { get; set; }
         public int cullingMask { get; set; } = -1;
         public float fieldOfView { get; set; } = 60f;
-        public float nearClipPlane { get; set; } = 0.3f;
-        public float farClipPlane { get; set; } = 1000f;
         public float depth { get; set; }
         public bool orthographic { get; set; }
         public float orthographicSize { get; set; } = 5f;
-        public CameraClearFlags clearFlags { get; set; } = CameraClearFlags.Skybox;
-        public Color backgroundColor { get; set; }
         public float aspect => targetTexture != null ? (float)targetTexture.width / Math.Max(1, targetTexture.height) : (float)Screen.width / Screen.height;
         /// <summary>The first enabled camera tagged MainCamera.</summary>
         public static Camera main => Object.FindObjectsByType<Camera>(FindObjectsSortMode.None).FirstOrDefault(c => c.enabled && c.CompareTag("MainCamera"));
@@ -436,10 +411,7 @@ namespace UnityEngine
     public class Animator : Behaviour
     {
         readonly HashSet<string> _triggers = new HashSet<string>();
-        public float speed { get; set; } = 1f;
         public void SetTrigger(string n) => _triggers.Add(n);
-        public void ResetTrigger(string n) => _triggers.Remove(n);
-        public void SetBool(string n, bool v) { }
         public void SetFloat(string n, float v) { }
         public void Play(string state) { }
     }
@@ -455,13 +427,9 @@ namespace UnityEngine
         public AudioClip clip { get; set; }
         public float volume { get; set; } = 1f;
         public float pitch { get; set; } = 1f;
-        public float spatialBlend { get; set; }
-        public float minDistance { get; set; } = 1f;
         public float maxDistance { get; set; } = 500f;
-        public AudioRolloffMode rolloffMode { get; set; }
         public bool playOnAwake { get; set; } = true;
         public bool loop { get; set; }
-        public bool mute { get; set; }
         public bool isPlaying { get; private set; }
         public void Play() => isPlaying = clip != null;
         public void Stop() => isPlaying = false;
@@ -481,5 +449,5 @@ namespace UnityEngine
     public class SphereCollider : Collider { public Vector3 center { get; set; } public float radius { get; set; } = 0.5f; }
     public class CapsuleCollider : Collider { public Vector3 center { get; set; } public float radius { get; set; } = 0.5f; public float height { get; set; } = 2f; public int direction { get; set; } = 1; }
     public class MeshCollider : Collider { public Mesh sharedMesh { get; set; } public bool convex { get; set; } }
-    public class Rigidbody : Component { public bool isKinematic { get; set; } public bool useGravity { get; set; } = true; }
+    public class Rigidbody : Component { }
 }

@@ -14,7 +14,6 @@ namespace UnityEngine
         public static float unscaledDeltaTime { get; private set; }
         public static float timeScale { get; set; } = 1f;
         public static int frameCount { get; private set; }
-        public static float realtimeSinceStartup => unscaledTime;
         internal static void Advance(float dt)
         {
             frameCount++;
@@ -45,12 +44,12 @@ namespace UnityEngine
         public static bool GetKeyDown(KeyCode k) => _down.Contains(k);
         public static bool GetKey(KeyCode k) => _down.Contains(k);
         public static bool GetMouseButtonDown(int button) => button == 0 && _mouseDown;
-        public static bool anyKeyDown => _down.Count > 0 || _typed.Length > 0;
 
         /// <summary>The key counts as pressed during the next frame.</summary>
         public static void Press(KeyCode k) => _down.Add(k);
         /// <summary>The text counts as typed during the next frame.</summary>
         public static void Type(string text) => _typed += text;
+        /// <summary>The left button goes down at that screen point (pixels from the bottom left) during the next frame.</summary>
         public static void Click(Vector3 position) { mousePosition = position; _mouseDown = true; }
         internal static void EndFrame() { _down.Clear(); _typed = ""; _mouseDown = false; }
     }
@@ -81,7 +80,6 @@ namespace UnityEngine
         public int value;
         static readonly string[] _names = Enumerable.Range(0, 32).Select(i => i switch { 0 => "Default", 1 => "TransparentFX", 2 => "Ignore Raycast", 4 => "Water", 5 => "UI", _ => "" }).ToArray();
         public static string LayerToName(int layer) => layer >= 0 && layer < 32 ? _names[layer] : "";
-        public static int NameToLayer(string n) => Array.IndexOf(_names, n);
         public static implicit operator int(LayerMask m) => m.value;
         public static implicit operator LayerMask(int v) => new LayerMask { value = v };
     }
@@ -89,7 +87,6 @@ namespace UnityEngine
     public static class Physics
     {
         static readonly HashSet<(int, int)> _ignored = new HashSet<(int, int)>();
-        public static void IgnoreLayerCollision(int a, int b, bool ignore = true) { if (ignore) { _ignored.Add((a, b)); _ignored.Add((b, a)); } else { _ignored.Remove((a, b)); _ignored.Remove((b, a)); } }
         public static bool GetIgnoreLayerCollision(int a, int b) => _ignored.Contains((a, b));
     }
 

@@ -22,7 +22,6 @@ namespace UnityEngine.SceneManagement
                 if (!go._destroyed && go.transform.parent == null && !go._dontDestroyOnLoad) Object.DestroyImmediate(go);
             Current = sceneName;
         }
-        public static Scene GetActiveScene() => default;
     }
 }
 
