@@ -6,7 +6,6 @@
  * edited by hand, so line comments (//) and block comments in it are skipped when reading.
  */
 using System;
-using System.Collections;
 using System.Collections.Generic;
 using System.Globalization;
 using System.Reflection;
@@ -39,9 +38,7 @@ namespace CloverPitCoop
                 case string s: WriteString(sb, s); return;
                 case bool b: sb.Append(b ? "true" : "false"); return;
                 case float f: sb.Append(f.ToString("R", CultureInfo.InvariantCulture)); return;
-                case double d: sb.Append(d.ToString("R", CultureInfo.InvariantCulture)); return;
-                case int or long or short or byte: sb.Append(System.Convert.ToString(v, CultureInfo.InvariantCulture)); return;
-                case Enum e: sb.Append(System.Convert.ToInt64(e).ToString(CultureInfo.InvariantCulture)); return;
+                case int i: sb.Append(i.ToString(CultureInfo.InvariantCulture)); return;
             }
             sb.Append('{');
             bool first = true;
@@ -110,15 +107,12 @@ namespace CloverPitCoop
             }
             if (t == typeof(string)) return raw as string ?? throw Wrong(name, "text");
             if (t == typeof(bool)) return raw is bool b ? b : throw Wrong(name, "true or false");
-            if (t == typeof(float) || t == typeof(double) || t == typeof(int) || t == typeof(long))
+            if (t == typeof(float) || t == typeof(int))
             {
                 if (!(raw is Number n)) throw Wrong(name, "a number");
                 if (t == typeof(float)) return float.Parse(n.Text, NumberStyles.Float, CultureInfo.InvariantCulture);
-                if (t == typeof(double)) return double.Parse(n.Text, NumberStyles.Float, CultureInfo.InvariantCulture);
-                if (!long.TryParse(n.Text, NumberStyles.AllowLeadingSign, CultureInfo.InvariantCulture, out long l)) throw Wrong(name, "a whole number");
-                if (t == typeof(long)) return l;
-                if (l < int.MinValue || l > int.MaxValue) throw Wrong(name, "a smaller number");
-                return (int)l;
+                if (!int.TryParse(n.Text, NumberStyles.AllowLeadingSign, CultureInfo.InvariantCulture, out int i)) throw Wrong(name, "a whole number");
+                return i;
             }
             if (!(raw is Dictionary<string, object> obj)) throw Wrong(name, "an object");
             object into = current ?? Activator.CreateInstance(t);
