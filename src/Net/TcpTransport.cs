@@ -75,7 +75,11 @@ internal sealed class TcpTransport : ITransport
         {
             c.Connect(ip, _port);
             var link = new Link(c);
-            link.WriteFrame(Handshake(w => { w.Write(Greeting); w.Write(_password); }));
+            var hello = new MemoryStream();
+            var w = new BinaryWriter(hello);
+            w.Write(Greeting);
+            w.Write(_password);
+            link.WriteFrame(hello.ToArray());
             _status = "Connected. Checking the password...";
             byte[] answer = link.ReadFrame();
             var verdict = answer != null && answer.Length == 1 ? (Verdict)answer[0] : Verdict.Busy;
@@ -142,15 +146,6 @@ internal sealed class TcpTransport : ITransport
             link.Run(() => { if (_link == link && !_disposed) _status = $"{link.Address} left. Hosting on port {_port}..."; });
         }
         catch (Exception) { link.Close(); }
-    }
-
-    private static byte[] Handshake(Action<BinaryWriter> write)
-    {
-        var ms = new MemoryStream();
-        var w = new BinaryWriter(ms);
-        write(w);
-        w.Flush();
-        return ms.ToArray();
     }
 
     public void Poll(Action<byte[]> onMessage)

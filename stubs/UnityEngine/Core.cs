@@ -74,9 +74,7 @@ namespace UnityEngine
         public static void Destroy(Object obj, float t)
         {
             if (Dead(obj)) return;
-            if (t > 0f) { EngineLoop.Later(t, () => DestroyImmediate(obj)); return; }
-            EngineLoop.Later(0f, () => DestroyImmediate(obj));
-            if (obj is GameObject g) g._pendingDestroy = true;
+            EngineLoop.Later(Math.Max(0f, t), () => DestroyImmediate(obj));
         }
         public static void DestroyImmediate(Object obj) => DestroyImmediate(obj, false);
         public static void DestroyImmediate(Object obj, bool allowDestroyingAssets)
@@ -122,7 +120,7 @@ namespace UnityEngine
     public class GameObject : Object
     {
         internal readonly List<Component> _components = new List<Component>();
-        internal bool _pendingDestroy, _dontDestroyOnLoad;
+        internal bool _dontDestroyOnLoad;
         bool _active = true;
         public int layer { get; set; }
         public string tag { get; set; } = "Untagged";
@@ -464,11 +462,8 @@ namespace UnityEngine
         internal virtual void OnEnabledChanged() { }
     }
 
-    public class YieldInstruction { }
-    public class WaitForSeconds : YieldInstruction { internal readonly float Seconds; public WaitForSeconds(float s) { Seconds = s; } }
-    public class WaitForSecondsRealtime : YieldInstruction { internal readonly float Seconds; public WaitForSecondsRealtime(float s) { Seconds = s; } }
-    public class WaitForEndOfFrame : YieldInstruction { }
-    public class Coroutine : YieldInstruction { internal IEnumerator Routine; internal bool Done; internal int LastFrame; }
+    /// <summary>A running routine; each of its steps (a yield) waits for the next frame.</summary>
+    public class Coroutine { internal IEnumerator Routine; internal bool Done; internal int LastFrame; }
 
     public class MonoBehaviour : Behaviour
     {
@@ -526,9 +521,6 @@ namespace UnityEngine
             EngineLoop.Step(this, co);
             return co;
         }
-        public void StopCoroutine(Coroutine co) { if (co != null) { co.Done = true; _routines.Remove(co); } }
-        public void StopCoroutine(IEnumerator routine) { foreach (var co in _routines.Where(c => c.Routine == routine).ToArray()) StopCoroutine(co); }
-        public void Invoke(string method, float time) => EngineLoop.Later(time, () => Send(method));
     }
 
     /// <summary>
@@ -563,38 +555,11 @@ namespace UnityEngine
             Input.EndFrame();
         }
 
-        /// <summary>Runs frames of the given length until the given seconds have passed.</summary>
-        public static void Run(float seconds, float deltaTime = 1f / 60f)
-        {
-            for (float t = 0; t < seconds; t += deltaTime) RunFrame(deltaTime);
-        }
-
-        class Wait { public float Until; public bool Realtime; public Coroutine Inner; }
-        static readonly System.Runtime.CompilerServices.ConditionalWeakTable<Coroutine, Stack<IEnumerator>> _stacks = new System.Runtime.CompilerServices.ConditionalWeakTable<Coroutine, Stack<IEnumerator>>();
-        static readonly System.Runtime.CompilerServices.ConditionalWeakTable<Coroutine, Wait> _waits = new System.Runtime.CompilerServices.ConditionalWeakTable<Coroutine, Wait>();
-
+        /// <summary>Runs the routine to its next yield; one that ends or throws is done.</summary>
         internal static void Step(MonoBehaviour owner, Coroutine co)
         {
-            var stack = _stacks.GetValue(co, _ => new Stack<IEnumerator>(new[] { co.Routine }));
-            if (_waits.TryGetValue(co, out var w))
-            {
-                if (w.Inner != null && !w.Inner.Done) return;
-                if (w.Inner == null && (w.Realtime ? Time.unscaledTime : Time.time) < w.Until) return;
-                _waits.Remove(co);
-            }
-            while (stack.Count > 0)
-            {
-                bool more;
-                try { more = stack.Peek().MoveNext(); }
-                catch (Exception e) { Debug.LogException(e); co.Done = true; owner._routines.Remove(co); return; }
-                if (!more) { stack.Pop(); continue; }
-                var y = stack.Peek().Current;
-                if (y is IEnumerator nested) { stack.Push(nested); continue; }
-                if (y is WaitForSeconds ws) _waits.Add(co, new Wait { Until = Time.time + ws.Seconds });
-                else if (y is WaitForSecondsRealtime wr) _waits.Add(co, new Wait { Until = Time.unscaledTime + wr.Seconds, Realtime = true });
-                else if (y is Coroutine inner) _waits.Add(co, new Wait { Inner = inner });
-                return;
-            }
+            try { if (co.Routine.MoveNext()) return; }
+            catch (Exception e) { Debug.LogException(e); }
             co.Done = true;
             owner._routines.Remove(co);
         }
