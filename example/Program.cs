@@ -3,7 +3,8 @@
 // frames until told to quit. Each line typed is input for the next frame: a key name (F6,
 // DownArrow, Return, Escape, F7, F8, ...) is pressed, "click X Y" clicks the mouse at that screen
 // point (1920x1080, from the bottom left), other text is typed; "show" prints the visible UI texts,
-// "quit" ends. Two of these, with two config folders, are two players.
+// "run" ends the run and starts the next one, "quit" ends. Two of these, with two config folders,
+// are two players.
 using System;
 using System.Collections.Concurrent;
 using System.Diagnostics;
@@ -24,12 +25,15 @@ StandInGame.StartRun();
 
 var lines = new ConcurrentQueue<string>();
 new Thread(() => { string l; while ((l = Console.ReadLine()) != null) lines.Enqueue(l); lines.Enqueue("quit"); }) { IsBackground = true }.Start();
-Console.WriteLine($"Player with settings in {configDir}. Type a key name (F6, DownArrow, Return, Escape, F7, F8...), text to type, 'show' or 'quit'.");
+Console.WriteLine($"Player with settings in {configDir}. Type a key name (F6, DownArrow, Return, Escape, F7, F8...), text to type, 'show', 'run' or 'quit'.");
 
 var clock = Stopwatch.StartNew();
 double last = 0;
+bool between = false;
 while (true)
 {
+    // The next run starts once a frame has passed between runs.
+    if (between) { between = false; StandInGame.StartRun(); }
     // One line a frame, so each line is the input of its own frame.
     if (Time.frameCount > 2 && lines.TryDequeue(out var line))
     {
@@ -37,6 +41,7 @@ while (true)
         if (cmd == "quit") return;
         var click = Regex.Match(cmd, @"^click (\d+) (\d+)$");
         if (cmd == "show") Show();
+        else if (cmd == "run") { StandInGame.EndRun(); between = true; }
         else if (click.Success) Input.Click(new Vector3(int.Parse(click.Groups[1].Value), int.Parse(click.Groups[2].Value), 0f));
         else if (Enum.TryParse(cmd, true, out KeyCode key) && !int.TryParse(cmd, out _))
         {

@@ -1,6 +1,7 @@
 // Stand-in for the game's scene (Assembly-CSharp): the room the co-op mod finds by name and path,
 // built as blank placeholders (unit boxes with plain materials), with the game's scripts on the
-// objects that carry them. StandInGame.LoadRoom plays the scene load, StartRun a new run.
+// objects that carry them. StandInGame.LoadRoom plays the scene load, StartRun a new run, EndRun
+// the step between two runs.
 using System.Collections.Generic;
 using Panik;
 using UnityEngine;
@@ -10,11 +11,15 @@ public static class StandInGame
 {
     static Mesh _box;
 
+    /// <summary>Whether the DLC's content stands in the loaded room: the platform is asked as the room loads.</summary>
+    public static bool DlcContentInRoom { get; private set; }
+
     /// <summary>Loads the room scene: the Room, its cameras, UI and game scripts. The previous scene goes.</summary>
     public static GameObject LoadRoom()
     {
         UnityEngine.SceneManagement.SceneManager.LoadScene("Room");
         PlatformAPI.instance = new PlatformAPI_Noone();
+        DlcContentInRoom = PlatformAPI.instance.OwnsDlc1_UnholyFusion();
         var room = new GameObject("Room");
         var t = room.transform;
 
@@ -25,7 +30,8 @@ public static class StandInGame
         Box("Telecamera", deco, new Vector3(3.5f, 9.4f, -6.8f), new Vector3(0.3f, 0.3f, 0.5f));
         Box("Golden Toilet Sticker", deco, new Vector3(3.2f, 4f, -6.96f), new Vector3(0.4f, 0.4f, 0.02f));
         Box("Label Lucky Charms", deco, new Vector3(-2f, 8f, 6.95f), new Vector3(2f, 0.5f, 0.02f));
-        Box("Giant Number", deco, new Vector3(1.5f, 8f, 6.95f), new Vector3(1f, 1f, 0.02f));
+        var number = Box("Giant Number", deco, new Vector3(1.5f, 8f, 6.95f), new Vector3(1f, 1f, 0.02f)).gameObject.AddComponent<TMPro.TextMeshPro>();
+        number.font = TMPro.TMP_Settings.defaultFontAsset;
         Box("Thin One Text", deco, new Vector3(-3.95f, 7f, -3f), new Vector3(0.02f, 0.5f, 2f));
         Box("Real? Text", Node("Decorazioni Varie", shell, Vector3.zero), new Vector3(-1f, 8f, -6.95f), new Vector3(1f, 0.4f, 0.02f));
         Box("Mesh__RaccoinQuad", shell, new Vector3(1f, 6f, 6.95f), new Vector3(1f, 1f, 0.02f));
@@ -112,7 +118,9 @@ public static class StandInGame
         side.rightPromptHolder.SetParent(ui.transform, false);
         new GameObject("Toy Phone UI").AddComponent<ToyPhoneUIScript>();
 
-        foreach (var (id, pos) in new[] { (PowerupScript.Identifier.Head, new Vector3(-0.5f, 3.6f, 2.5f)), (PowerupScript.Identifier.Arm_Left, new Vector3(0.5f, 3.6f, 2.5f)) })
+        foreach (var (id, pos) in new[] { (PowerupScript.Identifier.Head, new Vector3(-0.5f, 3.6f, 2.5f)), (PowerupScript.Identifier.Arm_Left, new Vector3(0.5f, 3.6f, 2.5f)),
+                                          (PowerupScript.Identifier.Arm_Right, new Vector3(-1f, 3.6f, 2.5f)), (PowerupScript.Identifier.Leg_Left, new Vector3(0.3f, 3.3f, 2.5f)),
+                                          (PowerupScript.Identifier.Leg_Right, new Vector3(-0.3f, 3.3f, 2.5f)) })
             Charm(id, PowerupScript.Category.Skeleton, null, pos);
         PowerupScript.list_EquippedNormal.Add(Charm(PowerupScript.Identifier.Dice, PowerupScript.Category.Normal, organizer, new Vector3(-0.3f, 0.3f, 0f)));
         return room;
@@ -125,6 +133,10 @@ public static class StandInGame
         LoadRoom();
         return new GameObject("GameplayMaster").AddComponent<GameplayMaster>();
     }
+
+    /// <summary>Ends the run as the game does between two runs: the run's scene goes for the menu,
+    /// where no run is in progress until StartRun is called after at least one frame.</summary>
+    public static void EndRun() => UnityEngine.SceneManagement.SceneManager.LoadScene("Menu");
 
     static void BuildGrate(Transform room)
     {
@@ -156,10 +168,16 @@ public static class StandInGame
         s.materialBurningSlotMachine = new[] { new Material(Shader.Find("Standard")) { name = "Slot Machine Burning" } };
         s.goldenKnobLight = Node("Golden Knob Light", slot, new Vector3(1f, 1.4f, 0f)).gameObject.AddComponent<Light>();
 
-        // The reels are drawn by a camera far below the room into the screen's render texture.
+        // The reels are drawn by a camera far below the room into the screen's render texture,
+        // which the machine shows through a material of its own after the body's.
         var feed = new RenderTexture(256, 192, 16) { name = "SlotScreen" };
         feed.Create();
-        s.meshRendererSlotMachine.sharedMaterial.SetTexture("_MainTex", feed);
+        var screen = new Material(Shader.Find("Standard")) { name = "Slot Machine Screen" };
+        screen.SetTexture("_MainTex", feed);
+        s.meshRendererSlotMachine.sharedMaterials = new[] { s.meshRendererSlotMachine.sharedMaterial, screen };
+        var particles = Node("Particle System", slot, new Vector3(0f, 2.2f, -0.5f)).gameObject;
+        particles.AddComponent<ParticleSystem>();
+        particles.AddComponent<ParticleSystemRenderer>();
         var rig = Node("Screen Rig", slot, new Vector3(0f, -60f, 0f));
         var cam = rig.gameObject.AddComponent<Camera>();
         cam.targetTexture = feed;
@@ -232,6 +250,7 @@ public static class StandInGame
         Node("Effects Holder", holder, Vector3.zero);
         var glow = new GameObject("Light Glow").AddComponent<SpriteRenderer>();
         glow.transform.SetParent(phone, false);
+        glow.sprite = Sprite.Create(new Texture2D(4, 4) { name = "Light Glow" }, new Rect(0f, 0f, 4f, 4f), new Vector2(0.5f, 0.5f));
         glow.enabled = false;
     }
 

@@ -349,7 +349,7 @@ namespace Steamworks
                         bool known;
                         lock (Lock) known = Lobbies.TryGetValue(lobby, out var st) && st.Members.Remove(who);
                         if (known) Callbacks.Enqueue(() => SteamMatchmaking.RaiseLeft(new Lobby(lobby), new Friend(who)));
-                        return false;
+                        return true;
                     }
                 case Kind.Packet:
                     {
@@ -415,15 +415,21 @@ namespace Steamworks.Data
             return Task.FromResult(sent ? result : RoomEnter.Error);
         }
 
-        /// <summary>Tells the other members; an owner's lobby is gone with it.</summary>
+        /// <summary>Tells the other members; an owner's lobby is gone with it, a member takes only itself out.</summary>
         public void Leave()
         {
             var s = State;
             if (s == null) return;
             List<SteamId> others;
-            lock (Client.Lock) { others = s.Members.Where(m => m != Client.Me).ToList(); Client.Lobbies.Remove(Id.Value); }
+            lock (Client.Lock)
+            {
+                others = s.Members.Where(m => m != Client.Me).ToList();
+                if (s.Owner == Client.Me) Client.Lobbies.Remove(Id.Value);
+                else s.Members.Remove(Client.Me);
+            }
             ulong id = Id.Value;
-            foreach (var m in others) Client.Post(m, w => { w.Write((byte)Client.Kind.Leave); w.Write(id); w.Write(Client.Me.Value); });
+            // Each member answers once it has taken the leave in, so a join that follows comes after it.
+            foreach (var m in others) Client.Post(m, w => { w.Write((byte)Client.Kind.Leave); w.Write(id); w.Write(Client.Me.Value); }, _ => { });
         }
     }
 }

@@ -410,7 +410,7 @@ namespace UnityEngine
         public void SetParent(Transform p) => SetParent(p, true);
         public void SetParent(Transform p, bool worldPositionStays)
         {
-            if (p == this) return;
+            if ((object)p == this) return;
             Vector3 wp = position; Quaternion wr = rotation; Vector3 ws = lossyScale;
             _parent?.Children.Remove(this);
             _parent = p;

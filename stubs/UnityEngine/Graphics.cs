@@ -247,7 +247,7 @@ namespace UnityEngine
             _normals = n.Select(v => v.normalized).ToArray();
         }
 
-        // The GPU side: one stream of Float32 positions, then normals; 32-bit indices.
+        // The GPU side: one stream of Float32 positions, then normals; indices in the mesh's index format.
         public VertexAttributeDescriptor[] GetVertexAttributes() => new[] { new VertexAttributeDescriptor(VertexAttribute.Position), new VertexAttributeDescriptor(VertexAttribute.Normal) };
         public int GetVertexBufferStride(int stream) => 24;
         public int GetVertexAttributeOffset(VertexAttribute a) => a == VertexAttribute.Position ? 0 : a == VertexAttribute.Normal ? 12 : -1;
@@ -269,11 +269,8 @@ namespace UnityEngine
         }
         public GraphicsBuffer GetIndexBuffer()
         {
-            var all = _submeshes.SelectMany(s => s).ToArray();
-            var data = new byte[all.Length * 4];
-            Buffer.BlockCopy(all, 0, data, 0, data.Length);
-            indexFormat = IndexFormat.UInt32;
-            return new GraphicsBuffer(data);
+            var all = _submeshes.SelectMany(s => s);
+            return new GraphicsBuffer((indexFormat == IndexFormat.UInt16 ? all.SelectMany(i => BitConverter.GetBytes((ushort)i)) : all.SelectMany(i => BitConverter.GetBytes(i))).ToArray());
         }
 
         /// <summary>A unit box standing in for each primitive shape.</summary>

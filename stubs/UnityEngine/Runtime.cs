@@ -101,6 +101,8 @@ namespace UnityEngine
                 foreach (var m in r.sharedMaterials) if (m is T t && !found.Contains(t)) found.Add(t);
             foreach (var f in Scene.All<MeshFilter>(true)) if (f.sharedMesh is T t && !found.Contains(t)) found.Add(t);
             foreach (var c in Scene.All<Camera>(true)) if (c.targetTexture is T t && !found.Contains(t)) found.Add(t);
+            foreach (var r in Scene.All<SpriteRenderer>(true)) if (r.sprite is T t && !found.Contains(t)) found.Add(t);
+            foreach (var i in Scene.All<UnityEngine.UI.Image>(true)) if (i.sprite is T t && !found.Contains(t)) found.Add(t);
             return found.ToArray();
         }
         public static T Load<T>(string path) where T : Object => null;

@@ -39,6 +39,14 @@ static class Game
         return GameplayData.Instance;
     }
 
+    /// <summary>The next run, through the game's step between runs: a frame passes with no run.</summary>
+    public static GameplayData NextRun()
+    {
+        StandInGame.EndRun();
+        Frames(1);
+        return NewRun();
+    }
+
     public static void Frames(int n, float dt = 1f / 60f)
     {
         for (int i = 0; i < n; i++)

@@ -6,13 +6,13 @@ using Xunit;
 
 public class PanelTests
 {
-    static string[] Visible() =>
+    internal static string[] Visible() =>
         GameObject.Find("CloverPitCoop.UI").GetComponentsInChildren<TMPro.TMP_Text>().Where(t => t.enabled && t.text.Length > 0).Select(t => t.text).ToArray();
 
-    static void Key(KeyCode k) { Input.Press(k); Game.Frames(1); }
+    internal static void Key(KeyCode k) { Input.Press(k); Game.Frames(1); }
 
     /// <summary>Moves down to the row whose label starts so; the panel keeps its selection between openings.</summary>
-    static void Select(string label)
+    internal static void Select(string label)
     {
         for (int i = 0; i < 20 && !Visible().Any(t => t.StartsWith("> " + label)); i++) Key(KeyCode.DownArrow);
     }

@@ -82,21 +82,26 @@ public class PhoneSoundDlcTests
             Assert.False(PlatformAPI.instance.OwnsDlc1_UnholyFusion());
             Assert.False(Dlc.LocalActive);
 
-            Plugin.Cfg.SaveForceDisableDlc(false);
+            PanelTests.Key(KeyCode.F6);
+            PanelTests.Select("DLC: forced off");
+            PanelTests.Key(KeyCode.Return);
+            Assert.Contains(PanelTests.Visible(), t => t.StartsWith("> DLC: on for owners"));
+            PanelTests.Key(KeyCode.Escape);
             Assert.Contains("\"forceDisableDlc\": false", File.ReadAllText(Path.Combine(Game.ConfigDir, "CloverPitCoop.json")));
             Assert.False(PlatformAPI.instance.OwnsDlc1_UnholyFusion());
-            UnityEngine.SceneManagement.SceneManager.LoadScene("Menu");
-            Assert.True(PlatformAPI.instance.OwnsDlc1_UnholyFusion());
-            Game.NewRun();
+            Game.NextRun();
+            Assert.True(StandInGame.DlcContentInRoom);
             Assert.True(Dlc.LocalActive);
+
+            PlatformAPI.dlcOwnedForTests = false;
+            Game.NextRun();
+            Assert.False(StandInGame.DlcContentInRoom);
         }
         finally
         {
             PlatformAPI.dlcOwnedForTests = false;
             Plugin.Cfg.SaveForceDisableDlc(true);
-            UnityEngine.SceneManagement.SceneManager.LoadScene("Menu");
-            Assert.False(PlatformAPI.instance.OwnsDlc1_UnholyFusion());
-            Game.NewRun();
+            Game.NextRun();
         }
         Assert.False(PlatformAPI.instance.Leaderboards_PlayerHighcoreSet_Try(1000));
         Assert.False(PlatformAPI.leaderboardUploaded);

@@ -21,17 +21,25 @@ public class StationTests
         Game.Start();
         StandInGame.StartRun();
         Child(Canvas(), "Coin");
+        var glow = GameObject.Find("Room/Telephone/Light Glow").GetComponent<SpriteRenderer>();
+        var lit = glow.sprite;
+        glow.sprite = null;
         Game.Frames(4);
         using var p = PartnerPeer.LinkToHost("Bob");
         Game.RunUntil(() => { p.EchoAll(MsgType.StationState); return false; }, 1f, () => p.Status());
 
         GameObject.Find("Room/Terminal").SetActive(false);
+        glow.sprite = lit;
+        var particles = GameObject.Find("Room/SLOT TABLE/SlotMachine/Particle System").GetComponent<ParticleSystem>();
+        particles.Play();
         var clones = Enumerable.Range(0, 3).Select(i => Child(Canvas(), "Coin(Clone)")).ToArray();
         clones[0].gameObject.SetActive(false);
         clones[1].gameObject.SetActive(false);
         Game.RunUntil(() => { p.EchoAll(MsgType.StationState); return false; }, 1.5f, () => p.Status());
 
         Assert.False(RoomLayout.CopyOf(GameObject.Find("Room/TrashBin").transform).parent.Find("Terminal").gameObject.activeSelf);
+        Assert.Equal("Light Glow", RoomLayout.CopyOf(glow.transform).GetComponent<SpriteRenderer>().sprite?.name);
+        Assert.True(RoomLayout.CopyOf(particles.transform).GetComponent<ParticleSystem>().isEmitting);
         var copy = RoomLayout.CopyOf(Canvas());
         var made = Enumerable.Range(0, copy.childCount).Select(copy.GetChild).Where(t => t.name == "Coin(Clone)").ToArray();
         Assert.Equal(3, made.Length);

@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Linq;
 using CloverPitCoop;
 using CloverPitCoop.Net;
 using Xunit;
@@ -39,6 +40,11 @@ public class SteamTests
         Assert.Equal("Bob", Game.Session.Partner.Name);
         Assert.Equal("steam:2", t.PartnerId);
         Assert.True(bob.WaitFor("Hana connected."));
+
+        // Invited again, the friend leaves the lobby and joins it anew.
+        Game.Session.InviteSteamFriend();
+        Assert.True(Game.RunUntil(() => Game.Session.Toasts.Contains("Bob disconnected."), 15f), bob.ToString());
+        Assert.True(Game.RunUntil(() => Game.Session.IsLinked, 15f), bob.ToString());
 
         bob.Type("F6", "DownArrow", "DownArrow", "DownArrow", "DownArrow", "DownArrow", "DownArrow", "DownArrow", "DownArrow", "Return", "DownArrow", "show", "Return", "Return");
         Assert.True(Game.RunUntil(() => !Game.Session.IsLinked, 15f), bob.ToString());

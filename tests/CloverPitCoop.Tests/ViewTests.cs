@@ -20,7 +20,7 @@ public class ViewTests
     static Transform Holder() => Object.FindObjectsByType<Transform>(FindObjectsSortMode.None)
         .FirstOrDefault(t => t.name == "Coop Partner Charms" && t.GetComponentsInChildren<MeshRenderer>().Length > 0);
 
-    static RenderTexture OurScreen() => (RenderTexture)SlotMachineScript.instance.meshRendererSlotMachine.sharedMaterial.GetTexture("_MainTex");
+    static RenderTexture OurScreen() => (RenderTexture)SlotMachineScript.instance.meshRendererSlotMachine.sharedMaterials[1].GetTexture("_MainTex");
 
     [Fact]
     public void TheAvatarFollowsThePartnersCameraInEveryStyle()
@@ -46,6 +46,7 @@ public class ViewTests
                 Assert.True((avatar.transform.position - new Vector3(7f, 5f, 2f)).magnitude < 0.05f, s + " at " + avatar.transform.position);
                 Assert.Equal(330f, avatar.transform.eulerAngles.y, 0);
                 Assert.Equal("Bob", avatar.GetComponentInChildren<TMPro.TextMeshPro>(true).text);
+                Assert.Equal(s == "skeleton", avatar.transform.Find("Skeleton") != null);
             }
         }
         finally { Plugin.Cfg.avatar.style = style; }
@@ -73,6 +74,8 @@ public class ViewTests
         try
         {
             Game.NewRun();
+            // Their half takes its idle look before the partner links, as in a run already going.
+            Game.Frames(90);
             using var p = PartnerPeer.LinkToHost("Bob");
             var ours = OurScreen();
             var prev = RenderTexture.active;
@@ -85,6 +88,8 @@ public class ViewTests
             p.Echo(MsgType.ScreenFrame);
             Assert.True(Game.RunUntil(() => Pixel(copy).r > 0.8f));
             Assert.True(Pixel(copy).g < 0.2f);
+            var machine = RoomLayout.CopyOf(SlotMachineScript.instance.meshRendererSlotMachine.transform).GetComponent<Renderer>();
+            Assert.Contains(machine.sharedMaterials, m => m.GetTexture("_MainTex") == copy);
         }
         finally { Plugin.Cfg.sync.rebuildPartnerScreen = true; Game.NewRun(); }
     }
@@ -122,6 +127,11 @@ public class ViewTests
         var copy = GameObject.Find("Coop Partner Card");
         Assert.True(copy.transform.IsChildOf(RoomLayout.CopyOf(holder)));
         Assert.Equal(1f, copy.GetComponentInChildren<Renderer>().sharedMaterial.GetFloat("_FoilLevel1"));
+
+        p.Send(MsgType.Card, w => { w.Write("card_03"); w.Write(0); });
+        Assert.True(Game.RunUntil(() => GameObject.Find("Coop Partner Card")?.GetComponentInChildren<Renderer>().sharedMaterial.GetFloat("_FoilLevel1") == 0f, 5f, () => p.Status()));
+        Game.Frames(2);
+        Assert.Equal(1, RoomLayout.CopyOf(holder).childCount);
     }
 
     [Fact]
@@ -139,5 +149,7 @@ public class ViewTests
         Assert.EndsWith(": 0 / 7", alarm.text);
         var button = RoomLayout.CopyOf(RedButtonScript.instance.buttonRenderer.transform).GetComponent<Renderer>();
         Assert.Same(RedButtonScript.instance.buttonMaterial_Off, button.sharedMaterial);
+        var number = RoomLayout.CopyOf(GameObject.Find("Room/STATIC/Decorazioni Muro/Giant Number").transform);
+        Assert.Equal("00", number.GetComponent<TMPro.TMP_Text>().text);
     }
 }
