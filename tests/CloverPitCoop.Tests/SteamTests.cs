@@ -1,6 +1,5 @@
 using System;
 using System.IO;
-using System.Linq;
 using CloverPitCoop;
 using CloverPitCoop.Net;
 using Xunit;
@@ -43,7 +42,7 @@ public class SteamTests
 
         // Invited again, the friend leaves the lobby and joins it anew.
         Game.Session.InviteSteamFriend();
-        Assert.True(Game.RunUntil(() => Game.Session.Toasts.Contains("Bob disconnected."), 15f), bob.ToString());
+        Assert.True(Game.RunUntil(() => bob.ToString().Split("Hana connected.").Length == 3, 15f), bob.ToString());
         Assert.True(Game.RunUntil(() => Game.Session.IsLinked, 15f), bob.ToString());
 
         bob.Type("F6", "DownArrow", "DownArrow", "DownArrow", "DownArrow", "DownArrow", "DownArrow", "DownArrow", "DownArrow", "Return", "DownArrow", "show", "Return", "Return");
