@@ -203,6 +203,8 @@ namespace CloverPitCoop
             if (Transport == null) return;
             try { Transport.Poll(Handle); }
             catch (Exception ex) { Plugin.Log.LogError("Receive error: " + ex); }
+            // A Kick or a denial may have ended the link during the poll.
+            if (Transport == null) return;
 
             float now = Time.unscaledTime;
 
@@ -344,7 +346,9 @@ namespace CloverPitCoop
         private void Handle(byte[] data)
         {
             // Any read past the end of a short message lands here. Fields read before the failure
-            // stay applied, so a Status cut after InRun still updates InRun.
+            // stay applied, so a Status cut after InRun still updates InRun. Messages queued behind
+            // one that ended the link are skipped.
+            if (Transport == null) return;
             try { HandleUnsafe(data); }
             catch (Exception ex) { Plugin.Log.LogWarning("Co-op: bad message from partner skipped: " + ex.Message); }
         }

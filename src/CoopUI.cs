@@ -359,7 +359,7 @@ namespace CloverPitCoop
             Add(new Row { Label = () => "Port:   " + _port + (Blink(1) ? "_" : ""), EditPort = true, Activate = () => { } });
             // Shows one asterisk per character, never the text. When empty and unfocused the label
             // shows the grey placeholder; when focused it shows just the cursor.
-            Add(new Row { Label = () => "Password:   " + (_pass.Length == 0 && !Blink(2) ? "<color=#888>none (anyone can join)</color>" : new string('*', _pass.Length)) + (Blink(2) ? "_" : ""), EditPass = true, Activate = () => { } });
+            Add(new Row { Label = () => "Password:   " + (_pass.Length == 0 && !_rows[_sel].EditPass ? "<color=#888>none (anyone can join)</color>" : new string('*', _pass.Length)) + (Blink(2) ? "_" : ""), EditPass = true, Activate = () => { } });
 
             // An invalid port shows a toast and stops before saving. Otherwise the address is
             // saved before HostDirect runs, so it persists whatever the connection does.
@@ -551,8 +551,10 @@ namespace CloverPitCoop
 
             if (_openInviteWhenReady)
             {
-                // HostSteam returns before the lobby exists, so the invite waits for it.
-                if ((S.Transport as CloverPitCoop.Net.SteamTransport) is { HasLobby: true })
+                // HostSteam returns before the lobby exists, so the invite waits for it. Once the
+                // link is no longer that Steam host, the wait is dropped.
+                if (!((S.Transport as CloverPitCoop.Net.SteamTransport) is { IsHost: true })) _openInviteWhenReady = false;
+                else if ((S.Transport as CloverPitCoop.Net.SteamTransport) is { HasLobby: true })
                 {
                     _openInviteWhenReady = false;
                     S.InviteSteamFriend();

@@ -600,7 +600,7 @@ namespace CloverPitCoop
             static bool Prefix(PowerupScript.Identifier identifier, bool isInitializationCall, ref bool __result)
             {
                 // Initialization calls pass, so the game can still lay out limbs while setting up.
-                if (isInitializationCall || !Plugin.Cfg.rules.lockEquippedLimbs)
+                if (isInitializationCall || !Linked || !Plugin.Cfg.rules.lockEquippedLimbs)
                 {
                     return true;
                 }
@@ -622,7 +622,7 @@ namespace CloverPitCoop
         {
             static bool Prefix(PowerupScript.Identifier identifier, bool isInitializationCall, ref bool __result)
             {
-                if (isInitializationCall || !Plugin.Cfg.rules.lockEquippedLimbs)
+                if (isInitializationCall || !Linked || !Plugin.Cfg.rules.lockEquippedLimbs)
                 {
                     return true;
                 }
@@ -853,13 +853,10 @@ namespace CloverPitCoop
                 if (coins.Sign > 0) { FCoins(d) += coins * (m - 1); }
                 if (tickets > 0) { FTickets(d) += tickets * (m - 1); }
 
-                // A changed deposit is scaled as a whole.
-                if (FDeposit(d) != __state.d)
-                {
-                    // The whole deposit is multiplied, not just the change. For example, a deposit
-                    // that went from 50 to 80 becomes 160 when m = 2.
-                    FDeposit(d) *= m;
-                }
+                // Likewise only a gain in the deposit is scaled, not the balance it had. For
+                // example, a deposit that went from 50 to 80 becomes 110 when m = 2.
+                BigInteger deposit = FDeposit(d) - __state.d;
+                if (deposit.Sign > 0) { FDeposit(d) += deposit * (m - 1); }
             }
         }
 

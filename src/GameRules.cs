@@ -524,7 +524,7 @@ namespace CloverPitCoop
         {
             static bool Prefix(PowerupScript.Identifier identifier, bool isInitializationCall, ref bool __result)
             {
-                if (isInitializationCall || !Plugin.Cfg.rules.lockEquippedLimbs) return true;
+                if (isInitializationCall || !GameRules.Linked || !Plugin.Cfg.rules.lockEquippedLimbs) return true;
                 // A locked limb refuses to go into the drawer and reports failure.
                 if (GameRules.IsSkeleton(identifier) && PowerupScript.IsEquipped(identifier)) { __result = false; return false; }
                 return true;
@@ -536,7 +536,7 @@ namespace CloverPitCoop
         {
             static bool Prefix(PowerupScript.Identifier identifier, bool isInitializationCall, ref bool __result)
             {
-                if (isInitializationCall || !Plugin.Cfg.rules.lockEquippedLimbs) return true;
+                if (isInitializationCall || !GameRules.Linked || !Plugin.Cfg.rules.lockEquippedLimbs) return true;
                 // Likewise refuses to throw away an equipped limb.
                 if (GameRules.IsSkeleton(identifier) && PowerupScript.IsEquipped(identifier)) { __result = false; return false; }
                 return true;
@@ -615,9 +615,10 @@ namespace CloverPitCoop
                 // more, 300 in total.
                 if (dCoins.Sign > 0) FCoins(d) += dCoins * (mult - 1);
                 if (dTickets > 0) FTickets(d) += dTickets * (mult - 1);
-                // Any change multiplies the whole deposit, not just the change. Example: 0 to 50
-                // with mult 3 gives 150.
-                if (FDeposit(d) != __state.Item2) FDeposit(d) *= mult;
+                // Likewise only a gain in the deposit is scaled, not the balance it had. Example: 20
+                // to 70 with mult 3 gives 170.
+                BigInteger dDeposit = FDeposit(d) - __state.Item2;
+                if (dDeposit.Sign > 0) FDeposit(d) += dDeposit * (mult - 1);
             }
         }
 

@@ -79,9 +79,8 @@ namespace CloverPitCoop
                 // otherwise echo between the players.
                 if (_replaying || sound == null || S == null || !S.IsLinked || !Plugin.Cfg.sync.syncSounds) return;
                 if (!CoopSession.LocalInRun || !S.Partner.InRun) return;
-                if (!IsForwarded(sound.name) || !Budget(ref _sentInWindow)) return;
-                // 3D sounds beyond x = 3.75 are not forwarded.
-                if (_3d && position.x > 3.75f) return;
+                // 3D sounds beyond x = 3.75 are not forwarded, and use none of the budget.
+                if (!IsForwarded(sound.name) || (_3d && position.x > 3.75f) || !Budget(ref _sentInWindow)) return;
                 var (stream, w) = Msg.Begin(MsgType.Sound);
                 // The field order here must match the reads in Receive. 2D sounds send a zero
                 // position.

@@ -50,6 +50,7 @@ namespace CloverPitCoop
         private string _lastCardKey;
         private float _nextCardCheck, _nextCardResend;
         private GameObject _cardHolder;
+        private Material _cardMaterial;
         private string _shownCardKey;
         private float _cardBuildWindow;
         private int _cardBuilds;
@@ -743,7 +744,10 @@ namespace CloverPitCoop
             // screen with a max size of 512 is sent as 512x512.
             int w = Mathf.Min(rt.width, max), h = Mathf.Min(rt.height, max);
             if (_readback == null || _readback.width != w || _readback.height != h)
+            {
+                if (_readback != null) Destroy(_readback);
                 _readback = new Texture2D(w, h, TextureFormat.RGB24, false);
+            }
             var temp = RenderTexture.GetTemporary(w, h, 0, RenderTextureFormat.ARGB32);
             Graphics.Blit(rt, temp);
             // ReadPixels reads from whatever RenderTexture is active. The previous one is restored
@@ -1133,7 +1137,8 @@ namespace CloverPitCoop
         public void ClearCard()
         {
             if (_cardHolder != null) Destroy(_cardHolder);
-            _cardHolder = null; _shownCardKey = null;
+            if (_cardMaterial != null) Destroy(_cardMaterial);
+            _cardHolder = null; _cardMaterial = null; _shownCardKey = null;
         }
 
         /// <summary>
@@ -1175,7 +1180,7 @@ namespace CloverPitCoop
                         mat.name = cs.cardMeshRenderer.sharedMaterial.name + " (coop partner)";
                         mat.SetFloat("_FoilLevel0", foil == 1 ? 1f : 0f);
                         mat.SetFloat("_FoilLevel1", foil == 2 ? 1f : 0f);
-                        cs.cardMeshRenderer.sharedMaterial = mat;
+                        cs.cardMeshRenderer.sharedMaterial = _cardMaterial = mat;
                     }
                     // No glow or particles; static display.
                     foreach (GameObject g in new[] { cs.canFlipGlow, cs.particlesCommon, cs.particlesUncommon, cs.particlesRare,

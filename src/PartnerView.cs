@@ -864,7 +864,11 @@ namespace CloverPitCoop
             // Blit below stretches the image to that size.
             int w = Mathf.Min(rt.width, max), h = Mathf.Min(rt.height, max);
             if (_readback == null || _readback.width != w || _readback.height != h)
+            {
+                // The texture of the old size is freed before its replacement is made.
+                if (_readback != null) Destroy(_readback);
                 _readback = new Texture2D(w, h, TextureFormat.RGB24, false);
+            }
 
             // The screen is blitted into a temporary texture at the target size; ReadPixels reads
             // from the active render texture, so it is swapped in and the previous one restored
@@ -1437,7 +1441,9 @@ namespace CloverPitCoop
             // Destroys the copy and forgets its key, so the next ReceiveCard builds again even for
             // the same card.
             if (_cardHolder != null) Destroy(_cardHolder);
+            if (_cardMaterial != null) Destroy(_cardMaterial);
             _cardHolder = null;
+            _cardMaterial = null;
             _shownCardKey = null;
         }
 
@@ -1487,7 +1493,7 @@ namespace CloverPitCoop
                         // only _FoilLevel1.
                         m.SetFloat("_FoilLevel0", foil == 1 ? 1f : 0f);
                         m.SetFloat("_FoilLevel1", foil == 2 ? 1f : 0f);
-                        c.cardMeshRenderer.sharedMaterial = m;
+                        c.cardMeshRenderer.sharedMaterial = _cardMaterial = m;
                     }
                     // Glow and particle objects stay off on the copy.
                     foreach (GameObject decor in new[] { c.canFlipGlow, c.particlesCommon, c.particlesUncommon,
@@ -1506,6 +1512,8 @@ namespace CloverPitCoop
             finally { if (spawned != null) CardScript.PoolDestroy(spawned); } // the spawned card was only a template
         }
         private GameObject _cardHolder;
+        // The copy's own material, freed with the copy.
+        private UnityEngine.Material _cardMaterial;
         private string _shownCardKey;
 
         /// <summary>

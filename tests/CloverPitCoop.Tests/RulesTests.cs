@@ -111,6 +111,8 @@ public class RulesTests
         Assert.Equal(RunModifierScript.Identifier.card_02, GameplayData.RunModifier_GetCurrent());
     }
 
+    static void PayIntoDeposit() => EconomyTests.Deposit(GameplayData.Instance) += 20;
+
     [Fact]
     public void TheHostsCardIsSharedWithItsGrantsScaledAndInterestGrowsForBoth()
     {
@@ -120,6 +122,18 @@ public class RulesTests
         Assert.Equal(coins + 50 * Plugin.Cfg.rules.startingResourcesMultiplier, EconomyTests.Coins(run));
         Assert.True(Game.RunUntil(() => p.Has(MsgType.MemoryCard)));
         Assert.Equal("card_05", p.Last(MsgType.MemoryCard).ReadString());
+
+        // A card that pays 20 into a deposit of 100 has only those 20 scaled.
+        var harmony = new Harmony("tests.deposit-card");
+        harmony.Patch(AccessTools.Method(typeof(RunModifierScript), nameof(RunModifierScript.OnRunModifierSet)),
+            postfix: new HarmonyMethod(typeof(RulesTests), nameof(PayIntoDeposit)) { priority = Priority.First });
+        try
+        {
+            EconomyTests.Deposit(run) = 100;
+            GameplayData.RunModifier_SetCurrent(RunModifierScript.Identifier.card_05, true);
+            Assert.Equal(100 + 20 * Plugin.Cfg.rules.startingResourcesMultiplier, EconomyTests.Deposit(run));
+        }
+        finally { harmony.UnpatchAll(harmony.Id); }
 
         try
         {
@@ -146,6 +160,10 @@ public class RulesTests
             Assert.Equal("Head", p.Last(MsgType.SkeletonPiece).ReadString());
             Assert.False(PowerupScript.PutInDrawer(PowerupScript.Identifier.Head, false, 0));
             Assert.False(PowerupScript.ThrowAway(PowerupScript.Identifier.Head, false));
+
+            // Alone, an equipped limb is the player's own to move.
+            Game.Session.Disconnect();
+            Assert.True(PowerupScript.PutInDrawer(PowerupScript.Identifier.Head, false, 0));
         }
         finally { PowerupScript.list_EquippedSkeleton.Clear(); }
     }

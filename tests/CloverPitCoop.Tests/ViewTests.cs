@@ -1,6 +1,7 @@
 using System.Linq;
 using CloverPitCoop;
 using CloverPitCoop.Net;
+using HarmonyLib;
 using UnityEngine;
 using Xunit;
 
@@ -64,6 +65,19 @@ public class ViewTests
         p.Forget();
         Assert.True(Game.RunUntil(() => p.Has(MsgType.ScreenFrame), 5f, () => p.Status()));
         Assert.Equal("SlotScreen", p.Last(MsgType.ScreenFrame).ReadString());
+
+        // A new frame size frees the read-back texture of the old size.
+        var first = AccessTools.FieldRefAccess<PartnerView, Texture2D>("_readback")(Game.Session.GetComponent<PartnerView>());
+        Assert.False(first == null);
+        Plugin.Cfg.sync.screenMaxSize = 64;
+        try
+        {
+            p.Forget();
+            Assert.True(Game.RunUntil(() => p.Has(MsgType.ScreenFrame), 5f, () => p.Status()));
+            Game.Frames(1);
+            Assert.True(first == null);
+        }
+        finally { Plugin.Cfg.sync.screenMaxSize = 512; }
     }
 
     [Fact]
