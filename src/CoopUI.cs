@@ -553,8 +553,9 @@ namespace CloverPitCoop
             {
                 // HostSteam returns before the lobby exists, so the invite waits for it. Once the
                 // link is no longer that Steam host, the wait is dropped.
-                if (!((S.Transport as CloverPitCoop.Net.SteamTransport) is { IsHost: true })) _openInviteWhenReady = false;
-                else if ((S.Transport as CloverPitCoop.Net.SteamTransport) is { HasLobby: true })
+                var steam = S.Transport as CloverPitCoop.Net.SteamTransport;
+                if (steam == null || !steam.IsHost) _openInviteWhenReady = false;
+                else if (steam.HasLobby)
                 {
                     _openInviteWhenReady = false;
                     S.InviteSteamFriend();
