@@ -10,8 +10,6 @@
  */
 using System;
 using System.Collections.Generic;
-using System.Runtime.InteropServices;
-using BepInEx.Logging;
 using TMPro;
 using UnityEngine;
 using UnityEngine.UI;

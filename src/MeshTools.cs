@@ -7,11 +7,7 @@
  */
 using System;
 using System.Collections.Generic;
-using System.Linq;
-using HarmonyLib;
 using UnityEngine;
-using Panik;
-using CloverPitCoop.Net;
 
 namespace CloverPitCoop
 {

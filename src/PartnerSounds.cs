@@ -1,7 +1,5 @@
-using System;
 using System.Collections.Generic;
 using System.IO;
-using BepInEx.Logging;
 using CloverPitCoop.Net;
 using HarmonyLib;
 using Panik;

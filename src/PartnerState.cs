@@ -3,10 +3,6 @@
  * partner that has never reported looks long overdue to any timeout check.
  */
 using UnityEngine;
-using TMPro;
-using BepInEx;
-using UnityEngine.Rendering;
-using UnityEngine.UI;
 
 namespace CloverPitCoop
 {

@@ -3,7 +3,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using UnityEngine;
-using BigInteger = System.Numerics.BigInteger;
 
 namespace CloverPitCoop
 {

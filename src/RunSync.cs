@@ -9,7 +9,6 @@
 using System;
 using System.IO;
 using System.Numerics;
-using BepInEx.Logging;
 using CloverPitCoop.Net;
 using HarmonyLib;
 using UnityEngine;

@@ -11,7 +11,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Numerics;
-using BepInEx.Logging;
 using CloverPitCoop.Net;
 using HarmonyLib;
 using UnityEngine;

@@ -6,7 +6,6 @@
  */
 using System.Numerics;
 using HarmonyLib;
-using UnityEngine;
 
 namespace CloverPitCoop
 {

@@ -12,7 +12,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Text.RegularExpressions;
-using BepInEx.Logging;
 using CloverPitCoop.Net;
 using TMPro;
 using UnityEngine;
