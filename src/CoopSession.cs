@@ -439,7 +439,7 @@ internal class CoopSession : MonoBehaviour
         // which stops before the DLC flag on a version mismatch.
         var (ms, bw) = Msg.Begin(MsgType.Hello);
         bw.Write(LocalName());
-        bw.Write("0.9.23");
+        bw.Write(Plugin.Version);
         bw.Write(Dlc.LocalOwns);
         Send(ms);
     }
@@ -543,14 +543,14 @@ internal class CoopSession : MonoBehaviour
 
                     /* Version verdict first, before any DLC check, so a mismatch
                      * isn't reported as a DLC problem. */
-                    if (ver != "0.9.23" && Plugin.Cfg.sync.requireSameModVersion)
+                    if (ver != Plugin.Version && Plugin.Cfg.sync.requireSameModVersion)
                     {
                         // Every mismatched Hello is rejected, but the toast appears only once.
                         // With requireSameModVersion off, any version string is accepted.
                         if (!_versionWarned)
                         {
                             _versionWarned = true;
-                            Toast($"{name} has co-op mod {CleanName(ver)}, you have 0.9.23. Both players need the same version.");
+                            Toast($"{name} has co-op mod {CleanName(ver)}, you have {Plugin.Version}. Both players need the same version.");
                         }
                         return;
                     }

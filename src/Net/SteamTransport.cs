@@ -168,7 +168,7 @@ internal sealed class SteamTransport : ITransport, IDisposable
             lobby.SetJoinable(true);
 
             // Embed the mod version so the joiner can compare.
-            lobby.SetData(LobbyKey, "0.9.23");
+            lobby.SetData(LobbyKey, Plugin.Version);
 
             _lobby = lobby;
             _status = _readyStatus;
@@ -200,9 +200,9 @@ internal sealed class SteamTransport : ITransport, IDisposable
 
             string version = lobby.GetData(LobbyKey);
             // A missing tag is accepted. A different version only warns, and joining carries on.
-            if (!string.IsNullOrEmpty(version) && version != "0.9.23")
+            if (!string.IsNullOrEmpty(version) && version != Plugin.Version)
             {
-                _status = $"Warning: host has mod {version}, you have 0.9.23.";
+                _status = $"Warning: host has mod {version}, you have {Plugin.Version}.";
             }
 
             // The lobby's owner is the partner.
