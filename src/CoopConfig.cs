@@ -229,7 +229,7 @@ namespace CloverPitCoop
             sync.statusPerSecond = Mathf.Clamp(sync.statusPerSecond, 1f, 120f);
             sync.stationPerSecond = Mathf.Clamp(sync.stationPerSecond, 1f, 120f);
             sync.screenFramesPerSecond = Mathf.Clamp(sync.screenFramesPerSecond, 0f, 60f);
-            sync.screenMaxSize = Mathf.Clamp(sync.screenMaxSize, MaxPasswordLength, 1024);
+            sync.screenMaxSize = Mathf.Clamp(sync.screenMaxSize, 64, 1024);
             sync.screenJpegQuality = Mathf.Clamp(sync.screenJpegQuality, 10, 100);
             sync.charmCheckSeconds = Mathf.Clamp(sync.charmCheckSeconds, 0.05f, 10f);
             sync.charmResendSeconds = Mathf.Clamp(sync.charmResendSeconds, 0.5f, 60f);

@@ -600,7 +600,7 @@ namespace CloverPitCoop
                         if (r.EditPort && _port.Length > 0) _port = _port.Substring(0, _port.Length - 1);
                         if (r.EditPass && _pass.Length > 0) _pass = _pass.Substring(0, _pass.Length - 1);
                     }
-                    else if (r.EditPass) { if (!char.IsControl(c) && _pass.Length < 64) _pass += c; }
+                    else if (r.EditPass) { if (!char.IsControl(c) && _pass.Length < CoopConfig.MaxPasswordLength) _pass += c; }
                     else if (r.EditIp) { if ((char.IsLetterOrDigit(c) || c == '.' || c == '-' || c == ':') && _ip.Length < 64) _ip += c; }
                     else if (r.EditPort && char.IsDigit(c) && _port.Length < 5) _port += c;
                 }

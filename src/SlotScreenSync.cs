@@ -44,6 +44,7 @@ namespace CloverPitCoop
         /// </summary>
         private const int MaxPerColumn = 48;
         private const int MaxClonesPerKind = 64;
+        private const int MaxEffectNameLength = 64;
         private const int MaxLiveEffects = 48;
         private const int MaxEffectsPerSecond = 60;
 
@@ -522,7 +523,7 @@ namespace CloverPitCoop
         {
             // Only pool spawns whose names start with "Effect " and are at most 64 characters long
             // are forwarded.
-            if (name == null || !name.StartsWith("Effect ") || name.Length > MaxClonesPerKind) return;
+            if (name == null || !name.StartsWith("Effect ") || name.Length > MaxEffectNameLength) return;
             if (S == null || !S.IsLinked || !CoopSession.LocalInRun || !Plugin.Cfg.sync.rebuildPartnerScreen)
                 return;
             var game = SlotMachineScript.instance;
@@ -550,7 +551,7 @@ namespace CloverPitCoop
             var local = Msg.ReadVector3(r);
             // Incoming effects get the same name and distance checks as outgoing ones, plus a
             // finiteness check.
-            if (name.Length > MaxClonesPerKind || !name.StartsWith("Effect ") || !Finite(local)
+            if (name.Length > MaxEffectNameLength || !name.StartsWith("Effect ") || !Finite(local)
                 || local.sqrMagnitude > 900f)
                 return;
             // A fixed window restarts once more than a second has passed since it began; the count
