@@ -10,6 +10,7 @@
  */
 using System;
 using System.Collections.Generic;
+using CloverPitCoop.Net;
 using TMPro;
 using UnityEngine;
 using UnityEngine.UI;
@@ -334,7 +335,7 @@ namespace CloverPitCoop
             _allRows.Clear();
             // ----- Page 0: the menu -----
 
-            Add(new Row { Label = () => (S.Transport as CloverPitCoop.Net.SteamTransport) is { IsHost: true }
+            Add(new Row { Label = () => S.Transport is SteamTransport { IsHost: true }
                                        ? "Invite a Steam friend" : "Host with Steam",
                           Activate = () =>
                           {
@@ -342,8 +343,8 @@ namespace CloverPitCoop
                               // a direct host falls to the host-with-Steam branch. A successful
                               // host request arms _openInviteWhenReady rather than inviting at
                               // once.
-                              if ((S.Transport as CloverPitCoop.Net.SteamTransport) is { IsHost: true }) S.InviteSteamFriend();
-                              else if (!CloverPitCoop.Net.SteamTransport.SteamAvailable)
+                              if (S.Transport is SteamTransport { IsHost: true }) S.InviteSteamFriend();
+                              else if (!SteamTransport.SteamAvailable)
                                   S.Toast("Steam isn't running. Use a direct connection.");
                               else { S.HostSteam(); _openInviteWhenReady = true; S.Toast("Hosting a Steam lobby. The invite window opens when it's ready."); }
                           } });
@@ -551,7 +552,7 @@ namespace CloverPitCoop
             {
                 // HostSteam returns before the lobby exists, so the invite waits for it. Once the
                 // link is no longer that Steam host, the wait is dropped.
-                var steam = S.Transport as CloverPitCoop.Net.SteamTransport;
+                var steam = S.Transport as SteamTransport;
                 if (steam == null || !steam.IsHost) _openInviteWhenReady = false;
                 else if (steam.HasLobby)
                 {

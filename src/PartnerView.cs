@@ -1055,7 +1055,7 @@ namespace CloverPitCoop
                 Transform room = t.parent;
                 // When the visual's parent is the powerup's own transform, the powerup's parent is
                 // used as the room instead.
-                if (room != null && room == ((Component)p).transform) room = room.parent;
+                if (room != null && room == p.transform) room = room.parent;
                 // RoomPath may give null, and then only the world pose is sent.
                 var path = room != null ? RoomLayout.RoomPath(room) : null;
                 w.Write(path != null);
@@ -1195,7 +1195,7 @@ namespace CloverPitCoop
         /// The transform that holds the charm's visible mesh, or the powerup's own transform when
         /// it has none.
         /// </summary>
-        private static Transform Visual(PowerupScript p) { return p.meshHolder != null ? p.meshHolder.transform : ((Component)p).transform; }
+        private static Transform Visual(PowerupScript p) { return p.meshHolder != null ? p.meshHolder.transform : p.transform; }
 
         public void ReceiveCharms(BinaryReader r)
         {

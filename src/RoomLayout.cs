@@ -943,7 +943,7 @@ namespace CloverPitCoop
                 if ((r.bounds.center - t.position).sqrMagnitude > maxDistance * maxDistance) continue;
                 if (!any) { b = r.bounds; any = true; } else b.Encapsulate(r.bounds);
             }
-            return any ? b : (Bounds?)null;
+            return any ? b : null;
         }
 
         /// <summary>Renderers we hid on our side, so anchors can still be measured from them.</summary>

@@ -114,7 +114,7 @@ namespace CloverPitCoop
             // not chased, and the mismatch timer is left as it is.
             if (!p.InRun || Time.unscaledTime - p.LastStatusTime > 3f) return;
 
-            long mine = (long)GameplayData.DebtIndexGet();
+            long mine = GameplayData.DebtIndexGet();
             string pid = S.Transport != null ? S.Transport.PartnerId : "";
             if (p.DebtIndex == mine)
             {
@@ -175,18 +175,14 @@ namespace CloverPitCoop
             // not while the machine is starting or heading to the debt screen
             if (state == SlotMachineScript.State.Starting || state == SlotMachineScript.State.ToDebt) return;
 
-            long newIndex = _pending.Value.index;
-            BigInteger mult = _pending.Value.mult;
-            int round = _pending.Value.round;
-            int atBegin = _pending.Value.atBegin;
-            int hostRounds = _pending.Value.hostRounds;
+            var (newIndex, mult, round, atBegin, hostRounds) = _pending.Value;
             // Cleared before the checks below, so a rejected message is dropped rather than
             // retried; the host resends every 3 seconds while the mismatch lasts.
             _pending = null;
 
             GameplayData run = GameplayData.Instance;
             if (run == null) return;
-            if ((long)GameplayData.DebtIndexGet() == newIndex) return; // already there, nothing changed
+            if (GameplayData.DebtIndexGet() == newIndex) return; // already there, nothing changed
             // On the joiner the partner is the host, so this skips a message whose deadline no
             // longer matches the host's latest status.
             if (S.Partner.DebtIndex != newIndex) return; // host deadline is stale

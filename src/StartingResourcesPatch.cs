@@ -51,8 +51,8 @@ namespace CloverPitCoop
         {
             // With base 10 and factor 3, this is true only once the deposit exceeds 30.
             __result = GameplayData.DepositGet()
-                       > (long)(Plugin.Cfg.rules.vanillaStartingDeposit
-                                * Plugin.Cfg.rules.startingResourcesMultiplier);
+                       > Plugin.Cfg.rules.vanillaStartingDeposit
+                         * Plugin.Cfg.rules.startingResourcesMultiplier;
             // Returning false skips the original method, so the result set above is the one
             // returned.
             return false;

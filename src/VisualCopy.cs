@@ -209,7 +209,7 @@ internal static class VisualCopy
                         // becomes black, so the copy never shows one of the local machine's render
                         // textures.
                         mats[i].SetTexture(pn,
-                            map.TryGetValue(tex, out var art) ? art : (Texture)Texture2D.blackTexture);
+                            map.TryGetValue(tex, out var art) ? art : Texture2D.blackTexture);
                     }
                 }
                 if (any) rend.sharedMaterials = mats;
@@ -219,7 +219,7 @@ internal static class VisualCopy
                 if (raw.texture is not RenderTexture) continue;
                 // Same rule as for materials: a known feed maps to its copy, anything else turns
                 // black.
-                raw.texture = map.TryGetValue(raw.texture, out var art) ? art : (Texture)Texture2D.blackTexture;
+                raw.texture = map.TryGetValue(raw.texture, out var art) ? art : Texture2D.blackTexture;
             }
         }
 
