@@ -126,33 +126,33 @@ namespace CloverPitCoop
 
         sealed class Parser
         {
-            readonly string _s;
-            int _i;
-            public Parser(string s) { _s = s ?? ""; }
+            readonly string _text;
+            int _pos;
+            public Parser(string s) { _text = s ?? ""; }
 
             FormatException Error(string what)
             {
                 int line = 1;
-                for (int k = 0; k < _i && k < _s.Length; k++) if (_s[k] == '\n') line++;
+                for (int k = 0; k < _pos && k < _text.Length; k++) if (_text[k] == '\n') line++;
                 return new FormatException(what + " at line " + line);
             }
 
             void Skip()
             {
-                while (_i < _s.Length)
+                while (_pos < _text.Length)
                 {
-                    char c = _s[_i];
-                    if (char.IsWhiteSpace(c) || c == '\uFEFF') { _i++; continue; }
-                    if (c == '/' && _i + 1 < _s.Length && _s[_i + 1] == '/')
+                    char c = _text[_pos];
+                    if (char.IsWhiteSpace(c) || c == '\uFEFF') { _pos++; continue; }
+                    if (c == '/' && _pos + 1 < _text.Length && _text[_pos + 1] == '/')
                     {
-                        while (_i < _s.Length && _s[_i] != '\n') _i++;
+                        while (_pos < _text.Length && _text[_pos] != '\n') _pos++;
                         continue;
                     }
-                    if (c == '/' && _i + 1 < _s.Length && _s[_i + 1] == '*')
+                    if (c == '/' && _pos + 1 < _text.Length && _text[_pos + 1] == '*')
                     {
-                        int end = _s.IndexOf("*/", _i + 2, StringComparison.Ordinal);
+                        int end = _text.IndexOf("*/", _pos + 2, StringComparison.Ordinal);
                         if (end < 0) throw Error("unclosed comment");
-                        _i = end + 2;
+                        _pos = end + 2;
                         continue;
                     }
                     return;
@@ -162,14 +162,14 @@ namespace CloverPitCoop
             public void End()
             {
                 Skip();
-                if (_i < _s.Length) throw Error("unexpected text after the settings");
+                if (_pos < _text.Length) throw Error("unexpected text after the settings");
             }
 
             public object Value()
             {
                 Skip();
-                if (_i >= _s.Length) throw Error("unexpected end");
-                char c = _s[_i];
+                if (_pos >= _text.Length) throw Error("unexpected end");
+                char c = _text[_pos];
                 if (c == '{') return Object();
                 if (c == '[') return Array();
                 if (c == '"') return String();
@@ -182,16 +182,16 @@ namespace CloverPitCoop
 
             bool Word(string w)
             {
-                if (string.CompareOrdinal(_s, _i, w, 0, w.Length) != 0) return false;
-                _i += w.Length;
+                if (string.CompareOrdinal(_text, _pos, w, 0, w.Length) != 0) return false;
+                _pos += w.Length;
                 return true;
             }
 
             void Expect(char c)
             {
                 Skip();
-                if (_i >= _s.Length || _s[_i] != c) throw Error($"'{c}' expected");
-                _i++;
+                if (_pos >= _text.Length || _text[_pos] != c) throw Error($"'{c}' expected");
+                _pos++;
             }
 
             Dictionary<string, object> Object()
@@ -199,16 +199,16 @@ namespace CloverPitCoop
                 var d = new Dictionary<string, object>();
                 Expect('{');
                 Skip();
-                if (_i < _s.Length && _s[_i] == '}') { _i++; return d; }
+                if (_pos < _text.Length && _text[_pos] == '}') { _pos++; return d; }
                 while (true)
                 {
                     Skip();
-                    if (_i >= _s.Length || _s[_i] != '"') throw Error("key expected");
+                    if (_pos >= _text.Length || _text[_pos] != '"') throw Error("key expected");
                     string key = String();
                     Expect(':');
                     d[key] = Value();
                     Skip();
-                    if (_i < _s.Length && _s[_i] == ',') { _i++; continue; }
+                    if (_pos < _text.Length && _text[_pos] == ',') { _pos++; continue; }
                     Expect('}');
                     return d;
                 }
@@ -219,12 +219,12 @@ namespace CloverPitCoop
                 var l = new List<object>();
                 Expect('[');
                 Skip();
-                if (_i < _s.Length && _s[_i] == ']') { _i++; return l; }
+                if (_pos < _text.Length && _text[_pos] == ']') { _pos++; return l; }
                 while (true)
                 {
                     l.Add(Value());
                     Skip();
-                    if (_i < _s.Length && _s[_i] == ',') { _i++; continue; }
+                    if (_pos < _text.Length && _text[_pos] == ',') { _pos++; continue; }
                     Expect(']');
                     return l;
                 }
@@ -232,16 +232,16 @@ namespace CloverPitCoop
 
             string String()
             {
-                _i++;
+                _pos++;
                 var sb = new StringBuilder();
                 while (true)
                 {
-                    if (_i >= _s.Length) throw Error("unclosed text");
-                    char c = _s[_i++];
+                    if (_pos >= _text.Length) throw Error("unclosed text");
+                    char c = _text[_pos++];
                     if (c == '"') return sb.ToString();
                     if (c != '\\') { sb.Append(c); continue; }
-                    if (_i >= _s.Length) throw Error("unclosed text");
-                    char e = _s[_i++];
+                    if (_pos >= _text.Length) throw Error("unclosed text");
+                    char e = _text[_pos++];
                     switch (e)
                     {
                         case 'n': sb.Append('\n'); break;
@@ -250,8 +250,8 @@ namespace CloverPitCoop
                         case 'b': sb.Append('\b'); break;
                         case 'f': sb.Append('\f'); break;
                         case 'u':
-                            if (_i + 4 > _s.Length || !int.TryParse(_s.Substring(_i, 4), NumberStyles.HexNumber, CultureInfo.InvariantCulture, out int code)) throw Error("bad \\u escape");
-                            sb.Append((char)code); _i += 4; break;
+                            if (_pos + 4 > _text.Length || !int.TryParse(_text.Substring(_pos, 4), NumberStyles.HexNumber, CultureInfo.InvariantCulture, out int code)) throw Error("bad \\u escape");
+                            sb.Append((char)code); _pos += 4; break;
                         default: sb.Append(e); break;
                     }
                 }
@@ -259,10 +259,10 @@ namespace CloverPitCoop
 
             Number Num()
             {
-                int start = _i;
-                if (_s[_i] == '-') _i++;
-                while (_i < _s.Length && (char.IsDigit(_s[_i]) || _s[_i] == '.' || _s[_i] == 'e' || _s[_i] == 'E' || _s[_i] == '+' || _s[_i] == '-')) _i++;
-                string text = _s.Substring(start, _i - start);
+                int start = _pos;
+                if (_text[_pos] == '-') _pos++;
+                while (_pos < _text.Length && (char.IsDigit(_text[_pos]) || _text[_pos] == '.' || _text[_pos] == 'e' || _text[_pos] == 'E' || _text[_pos] == '+' || _text[_pos] == '-')) _pos++;
+                string text = _text.Substring(start, _pos - start);
                 if (!double.TryParse(text, NumberStyles.Float, CultureInfo.InvariantCulture, out _)) throw Error($"bad number '{text}'");
                 return new Number { Text = text };
             }

@@ -552,22 +552,22 @@ namespace CloverPitCoop
                 var dst = copy;
                 for (int i = path.Count - 1; i >= 0 && dst != null; i--)
                 {
-                    var name = path[i];
+                    var step = path[i];
                     // The ordinal counts earlier siblings with the same name, so the second child
                     // named X has ordinal 1 and the copy's second X is chosen. A missing match
                     // leaves dst null, and the next entry is tried.
                     int ordinal = 0;
-                    for (int c = 0; c < name.parent.childCount; c++)
+                    for (int c = 0; c < step.parent.childCount; c++)
                     {
-                        var child = name.parent.GetChild(c);
-                        if (child == name) break;
-                        if (child.name == name.name) ordinal++;
+                        var child = step.parent.GetChild(c);
+                        if (child == step) break;
+                        if (child.name == step.name) ordinal++;
                     }
                     Transform next = null;
                     for (int c = 0; c < dst.childCount; c++)
                     {
                         var child = dst.GetChild(c);
-                        if (child.name != name.name) continue;
+                        if (child.name != step.name) continue;
                         if (ordinal-- == 0) { next = child; break; }
                     }
                     dst = next;

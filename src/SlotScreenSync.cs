@@ -124,7 +124,7 @@ namespace CloverPitCoop
                 var col = game.columnsRectTr[i];
                 // A missing column aborts the whole send, so no partial state goes out.
                 if (col == null) return;
-                h = h * 31 + Q(col.localPosition.y);
+                h = h * 31 + Quantize(col.localPosition.y);
                 // n counts kept symbols only, so at most 48 per column are written no matter how
                 // many children a column has.
                 for (int k = 0, n = 0; k < col.childCount && n < MaxPerColumn; k++)
@@ -142,8 +142,8 @@ namespace CloverPitCoop
                     }
                     _visible.Add((i, s));
                     n++;
-                    h = h * 31 + (int)s.kind * 7 + (int)s.ModifierGet() * 13 + Q(ct.localPosition.y)
-                      + Q(ct.localScale.y) * 3 + (s.IsAnimationPlaying() ? 5 : 0);
+                    h = h * 31 + (int)s.kind * 7 + (int)s.ModifierGet() * 13 + Quantize(ct.localPosition.y)
+                      + Quantize(ct.localScale.y) * 3 + (s.IsAnimationPlaying() ? 5 : 0);
                     var m = MainRenderer(s);
                     // The material's instance ID is part of the hash, so a material change
                     // triggers a send even when kind, modifier and position stay the same.
@@ -181,7 +181,7 @@ namespace CloverPitCoop
         /// Quantizes to 1/200 of a unit, so y = 0.123 becomes round(24.6) = 25 and jitter smaller
         /// than that does not change the hash.
         /// </summary>
-        private static int Q(float v) { return Mathf.RoundToInt(v * 200f); }
+        private static int Quantize(float v) { return Mathf.RoundToInt(v * 200f); }
 
         /// <summary>
         /// Prefers the camera of the enclosing canvas, then falls back to any camera found among
