@@ -213,7 +213,7 @@ namespace CloverPitCoop
             int count = r.ReadUInt16();
             // More than 5 × 48 = 240 items cannot come from a well-formed sender, so the whole
             // message is dropped before anything is allocated.
-            if (count > 240) return;
+            if (count > Columns * MaxPerColumn) return;
             var items = new List<(int col, SymbolScript.Kind kind, SymbolScript.Modifier mod,
                 Vector3 lp, Vector3 scale, bool anim, string mat)>(count);
             for (int i = 0; i < count; i++)
@@ -403,7 +403,7 @@ namespace CloverPitCoop
             // negative layer leaves the prefab's layers as they are.
             if (layer >= 0) foreach (var t in go.GetComponentsInChildren<Transform>(true))
                 t.gameObject.layer = layer;
-            var c2 = new Clone { Go = go, Kind = kind,
+            var clone = new Clone { Go = go, Kind = kind,
                 Main = go.GetComponentInChildren<SkinnedMeshRenderer>(true),
                 Anims = go.GetComponentsInChildren<Animator>(true),
                 Mods = new Dictionary<SymbolScript.Modifier, GameObject>() };
@@ -412,12 +412,12 @@ namespace CloverPitCoop
             foreach (var p in tmpl.ModPaths)
             {
                 var m = go.transform.Find(p.Value);
-                if (m != null) c2.Mods[p.Key] = m.gameObject;
+                if (m != null) clone.Mods[p.Key] = m.gameObject;
             }
             if (tmpl.OutlinePath != null)
             {
                 var o = go.transform.Find(tmpl.OutlinePath);
-                if (o != null) c2.Outline = o.gameObject;
+                if (o != null) clone.Outline = o.gameObject;
             }
             // the clones sit in a copied screen the game's culling does not know about
             foreach (var r in go.GetComponentsInChildren<SkinnedMeshRenderer>(true))
@@ -425,9 +425,9 @@ namespace CloverPitCoop
             // New clones start hidden; Apply activates them once position, scale and modifier are
             // set.
             go.SetActive(false);
-            _clones.Add(c2);
+            _clones.Add(clone);
             _ours.Add(go);
-            return c2;
+            return clone;
         }
 
         private Template GetTemplate(SymbolScript.Kind kind)
