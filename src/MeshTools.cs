@@ -105,8 +105,8 @@ namespace CloverPitCoop
                     default:
                         // In Unity's VertexAttribute enum, TexCoord0 to TexCoord7 are values 4 to
                         // 11, so subtracting 4 gives the UV channel.
-                        if ((int)a.attribute >= 4 && (int)a.attribute <= 11)
-                            dst.SetUVs((int)a.attribute - 4, new List<Vector4>(v));
+                        if (a.attribute >= UnityEngine.Rendering.VertexAttribute.TexCoord0 && a.attribute <= UnityEngine.Rendering.VertexAttribute.TexCoord7)
+                            dst.SetUVs(a.attribute - UnityEngine.Rendering.VertexAttribute.TexCoord0, new List<Vector4>(v));
                         break;
                 }
             }
