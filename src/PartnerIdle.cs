@@ -24,7 +24,7 @@ namespace CloverPitCoop
             {
                 for (int i = 0; i < RoomLayout.PropCount; i++)
                 {
-                    var (copy, src, det) = RoomLayout.GetProp(i);
+                    var (copy, src, _) = RoomLayout.GetProp(i);
                     // Only props whose source is named "Giant Number" and that have a copy are
                     // reset.
                     if (src == null || copy == null || src.name != "Giant Number") continue;

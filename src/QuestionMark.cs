@@ -29,15 +29,15 @@ namespace CloverPitCoop {
 
         private static Mesh Build() {
             // 1. the skeleton - the centreline
-            var P = new List<Vector3>();
+            var centreline = new List<Vector3>();
             var hookCentre = new Vector3(0, 0.7f, 0);
             // 27 points on a radius-0.2 arc around (0, 0.7), running clockwise from 155° over the
             // top down to exactly -70° at i = 26.
             for (int i = 0; i <= 26; i++) {
                 float a = Mathf.Lerp(155f, -70f, i / 26f) * Mathf.Deg2Rad;
-                P.Add(hookCentre + new Vector3(Mathf.Cos(a), Mathf.Sin(a), 0) * 0.2f);
+                centreline.Add(hookCentre + new Vector3(Mathf.Cos(a), Mathf.Sin(a), 0) * 0.2f);
             }
-            var hookEnd = P[P.Count - 1];
+            var hookEnd = centreline[centreline.Count - 1];
             float stem = -70f * Mathf.Deg2Rad;
             // Clockwise tangent of the arc at -70°: (sin a, -cos a) ≈ (-0.94, -0.34), heading down
             // and to the left.
@@ -51,28 +51,28 @@ namespace CloverPitCoop {
             // point.
             for (int i = 1; i <= 8; i++) {
                 float t = i / 8f;
-                P.Add((1 - t) * (1 - t) * hookEnd + 2 * (1 - t) * t * ctrl + t * t * foot);
+                centreline.Add((1 - t) * (1 - t) * hookEnd + 2 * (1 - t) * t * ctrl + t * t * foot);
             }
-            P.Add(new Vector3(0, 0.33f, 0));    // stop short of the dot
+            centreline.Add(new Vector3(0, 0.33f, 0));    // stop short of the dot
 
             // 2. a round cross-section perpendicular to the tangent
             var verts = new List<Vector3>();
             var normals = new List<Vector3>();
             var tris = new List<int>();
-            for (int i = 0; i < P.Count; i++) {
+            for (int i = 0; i < centreline.Count; i++) {
                 // Central difference of the neighbouring points, one-sided at the two ends. The
                 // centreline lies in z = 0, so crossing with forward gives the in-plane normal u,
                 // and each ring spans u and forward.
-                Vector3 tangent = P[Mathf.Min(i + 1, P.Count - 1)] - P[Mathf.Max(i - 1, 0)];
+                Vector3 tangent = centreline[Mathf.Min(i + 1, centreline.Count - 1)] - centreline[Mathf.Max(i - 1, 0)];
                 Vector3 u = Vector3.Cross(tangent.normalized, Vector3.forward).normalized;
                 for (int k = 0; k < Sides; k++) {
                     float a = k / (float)Sides * Mathf.PI * 2;
                     Vector3 n = u * Mathf.Cos(a) + Vector3.forward * Mathf.Sin(a);
-                    verts.Add(P[i] + n * Tube);
+                    verts.Add(centreline[i] + n * Tube);
                     normals.Add(n);
                 }
             }
-            for (int i = 0; i < P.Count - 1; i++) {
+            for (int i = 0; i < centreline.Count - 1; i++) {
                 for (int k = 0; k < Sides; k++) {
                     // (k + 1) % Sides wraps the last facet back to the ring's first vertex. The
                     // next ring starts Sides vertices later, so c and d sit directly along the
@@ -83,8 +83,8 @@ namespace CloverPitCoop {
                 }
             }
             // round caps at both ends, then the dot
-            AddSphere(verts, normals, tris, P[0], Tube, 10, Sides);
-            AddSphere(verts, normals, tris, P[P.Count - 1], Tube, 10, Sides);
+            AddSphere(verts, normals, tris, centreline[0], Tube, 10, Sides);
+            AddSphere(verts, normals, tris, centreline[centreline.Count - 1], Tube, 10, Sides);
             // The dot reaches up to 0.11 + 0.095 = 0.205, leaving a gap below the stroke's end at
             // 0.33 - Tube = 0.255.
             AddSphere(verts, normals, tris, new Vector3(0, 0.11f, 0), DotRadius, 12, 16);
