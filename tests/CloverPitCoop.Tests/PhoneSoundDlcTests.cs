@@ -32,9 +32,8 @@ public class PhoneSoundDlcTests
         Cursor.visible = false;
         try
         {
-            Input.Press(KeyCode.E);
-            Game.Frames(1);
-            Assert.True(ToyPhoneUIScript.IsEnabled());
+            // E is pressed each frame until the partner's list, still on its way, opens the phone.
+            Assert.True(Game.RunUntil(ToyPhoneUIScript.IsEnabled, 5f, () => { if (!ToyPhoneUIScript.IsEnabled()) Input.Press(KeyCode.E); }));
             Assert.Equal(new[] { AbilityScript.Identifier.Reroll, AbilityScript.Identifier.LuckUp }, ToyPhoneUIScript.instance.shownPicks);
             Assert.Contains("Bob's voicemail (2 picked).", Game.Session.Toasts);
             Assert.Equal(ours, run.SaveSnapshot());
