@@ -103,8 +103,8 @@ namespace CloverPitCoop
                     case UnityEngine.Rendering.VertexAttribute.BlendWeight: bwin = v; bwdim = a.dimension; break;
                     case UnityEngine.Rendering.VertexAttribute.BlendIndices: bnin = v; bndim = a.dimension; break;
                     default:
-                        // In Unity's VertexAttribute enum, TexCoord0 to TexCoord7 are values 4 to
-                        // 11, so subtracting 4 gives the UV channel.
+                        // TexCoord0 to TexCoord7 follow each other in Unity's VertexAttribute enum,
+                        // so the distance from TexCoord0 is the UV channel.
                         if (a.attribute >= UnityEngine.Rendering.VertexAttribute.TexCoord0 && a.attribute <= UnityEngine.Rendering.VertexAttribute.TexCoord7)
                             dst.SetUVs(a.attribute - UnityEngine.Rendering.VertexAttribute.TexCoord0, new List<Vector4>(v));
                         break;

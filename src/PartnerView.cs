@@ -1513,7 +1513,7 @@ namespace CloverPitCoop
         }
         private GameObject _cardHolder;
         // The copy's own material, freed with the copy.
-        private UnityEngine.Material _cardMaterial;
+        private Material _cardMaterial;
         private string _shownCardKey;
 
         /// <summary>
